@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace InstallerUI
+{
+    public partial class Styles : ResourceDictionary
+    {
+        public Styles()
+        {
+            InitializeComponent();
+        }
+    }
+}
