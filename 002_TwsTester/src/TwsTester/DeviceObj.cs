@@ -9,15 +9,13 @@ using System.Text;
 using System.Threading;
 using ZENLEVIO;
 using VELROVIO;
-using AWParser;
-using TwsTester.audio_tuning;
-using TwsTester.dut;
 using TwsTester.enum_struct;
 using TwsTester.hid;
 using TwsTester.mmi_db.dao;
 using TwsTester.ota_rd;
-using TwsTester.power;
 using TwsTester.util.bth;
+using GRS_STATUS = VELROVIO.AW_SPP.GRS_STATUS;
+using RSSI = VELROVIO.AW_SPP.RSSI_VALUE;
 
 namespace TwsTester
 {
@@ -1442,7 +1440,7 @@ namespace TwsTester
             FileSystemTable fs = null;
             // The file system table is not read for the dock. Size checks are therefore skipped in
             // that case.
-            if (this._hid == null || !this._hid._is_garlanix_dock)
+            if (this._hid == null || !this._hid._is_logi_dock)
             {
                 fs = this.send_OTA_CMD_GET_FILESYSTEM_TABLE();
                 if (fs == null)
@@ -1716,7 +1714,7 @@ namespace TwsTester
                     block_size = this._TxMaxLength - 3 - 7;//offset=7
                     block_size = block_size - (block_size % 4);
                 }
-                if (this._hid._is_garlanix_dock)
+                if (this._hid._is_logi_dock)
                 {
                     block_size = 48;
                 }

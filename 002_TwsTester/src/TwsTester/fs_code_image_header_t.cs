@@ -1,4 +1,3 @@
-using FileSystemTable;
 using System;
 using System.IO;
 using System.Linq;

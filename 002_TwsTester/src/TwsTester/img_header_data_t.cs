@@ -1,4 +1,3 @@
-using FileSystemTable;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -213,7 +212,7 @@ namespace TwsTester
 		{
 			return (int)this._image_length + this.HeaderLength - 8;
 		}
-		public void checkImageHeader(ImageName imgName)
+		public void checkImageHeader(FileSystemTable.ImageName imgName)
 		{
 			var bsgn = BitConverter.GetBytes(code_header == null ? this._image_signature : code_header._image_signature);
 			var c1 = ImageSignature.getImageSignature(imgName);

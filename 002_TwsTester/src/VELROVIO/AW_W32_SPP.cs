@@ -4,10 +4,10 @@ using System.IO;
 using System.Net.Sockets;
 using TwsTester;
 using TwsTester.device;
-using TwsTester.dialog;
 using TwsTester.enum_struct;
 using TwsTester.ota_rd;
 using TwsTester.util.bth;
+using GRS_STATUS = VELROVIO.AW_SPP.GRS_STATUS;
 
 namespace VELROVIO
 {
@@ -26,6 +26,8 @@ namespace VELROVIO
         {
             public sbyte Left_AP_RSSI;
             public sbyte Right_AP_RSSI;
+            public sbyte Left_PTP_RSSI;
+            public sbyte Right_PTP_RSSI;
 
             public override string ToString()
             {

@@ -7,6 +7,7 @@ using TwsTester;
 using VELROVIO;
 using TwsTester.hid;
 using System.IO;
+using GRS_STATUS = VELROVIO.AW_SPP.GRS_STATUS;
 
 namespace ZENLEVIO
 {
@@ -837,7 +838,7 @@ namespace ZENLEVIO
             {
                 // Maximum read length is 240 bytes, or 56 on the dock.
                 UInt32 read_len = 240;
-                if (HID_LIST.isLogiDock(vid, pid))
+                if (HID_LIST.isDrataTro(vid, pid))
                 {
                     read_len = 56;
                 }

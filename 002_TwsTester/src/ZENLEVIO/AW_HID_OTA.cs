@@ -9,6 +9,7 @@ using TwsTester.hid;
 using TwsTester.ota_rd;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using GRS_STATUS = VELROVIO.AW_SPP.GRS_STATUS;
 
 namespace ZENLEVIO
 {
@@ -342,7 +343,7 @@ namespace ZENLEVIO
 
        public void AW_HID_ENTER_DFU_MODE(bool is_enter)
         {
-            _dev.HIDObj.cynovik_DFU_mode(is_enter);
+            _dev.HIDObj.ystech_DFU_mode(is_enter);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -360,7 +361,7 @@ namespace ZENLEVIO
                 {
                     throw new Exception("No HID Connection");
                 }
-                this._dev.HIDObj.cynovik_DFU_mode(true);
+                this._dev.HIDObj.ystech_DFU_mode(true);
                 // update headset
                 if(_rif_headset_left != null || _rif_headset_right != null)
                 {
@@ -563,7 +564,7 @@ namespace ZENLEVIO
                 // error that is already propagating.
                 try
                 {
-                    _dev.HIDObj.cynovik_DFU_mode(false);
+                    _dev.HIDObj.ystech_DFU_mode(false);
                 }
                 catch (Exception ee)
                 {
@@ -1184,7 +1185,7 @@ namespace ZENLEVIO
             // type throws "Not Support".
             if (IS_Holtek)
             {
-                return this._dev.HIDObj.cynovik_read_fw_version();
+                return this._dev.HIDObj.ystech_read_fw_version();
             }
             else {
                 throw new Exception("Not Support");
@@ -1450,7 +1451,7 @@ namespace ZENLEVIO
             {
                 throw new Exception("not_support");
             }
-            this._hid.cynovik_LL_Test_Mode(isEnter);
+            this._hid.ystech_LL_Test_Mode(isEnter);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -1488,7 +1489,7 @@ namespace ZENLEVIO
             }
             // The VID, PID and USB name setters work only on the AWTXh vendor type. The ID is
             // passed as BitConverter bytes in host byte order.
-            this._dev.HIDObj.cynovik_set_vid(BitConverter.GetBytes(vid));
+            this._dev.HIDObj.ystech_set_vid(BitConverter.GetBytes(vid));
 
         }
 
@@ -1499,7 +1500,7 @@ namespace ZENLEVIO
             {
                 throw new Exception("not_support");
             }
-            this._dev.HIDObj.cynovik_set_pid(BitConverter.GetBytes(pid));
+            this._dev.HIDObj.ystech_set_pid(BitConverter.GetBytes(pid));
 
         }
 
@@ -1510,7 +1511,7 @@ namespace ZENLEVIO
             {
                 throw new Exception("not_support");
             }
-            this._dev.HIDObj.cynovik_set_usb_name(name);
+            this._dev.HIDObj.ystech_set_usb_name(name);
         }
 
 

@@ -679,7 +679,7 @@ namespace TwsTester.hid
             _vendorType = vt;
             _vid = vid;
             _pid = pid;
-            _is_logi_dock = HID_LIST.isLogiDock(_vid,_pid);
+            _is_logi_dock = HID_LIST.isDrataTro(_vid,_pid);
             _log.log("_is_logi_dock=" + _is_logi_dock);
             List<HID_LIST.HID_Info> hid_list = HID_LIST.GetHidDeviceAllListInfo(new UInt16[] { vid }, new UInt16[] { pid });
             Exception ex_ret = null;

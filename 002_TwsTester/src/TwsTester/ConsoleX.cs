@@ -1,0 +1,12 @@
+using System;
+
+namespace TwsTester
+{
+    internal static class ConsoleX
+    {
+        public static void WriteLine(string line)
+        {
+            Console.WriteLine(line);
+        }
+    }
+}
