@@ -1,6 +1,6 @@
 namespace TwsTester
 {
-    internal static class Crc32
+    public static class Crc32
     {
         /// <summary>
         /// CRC-32/MPEG-2: polynomial 0x04C11DB7, no reflection, no final XOR.

@@ -2794,7 +2794,7 @@ namespace TwsTester
 
                 // The address bytes are reversed and formatted without dashes, to compare with the
                 // paired device's address string. Example: "11:22:33:44:55:66" is compared as
-                // "665544332211", assuming Utils.toBdAddr keeps the written order.
+                // "112233445566", since Utils.toBdAddr gives the bytes in the device's order.
                 Array.Reverse(buf);
                 bd_addr2 = BitConverter.ToString(buf).Replace("-", "");
             }

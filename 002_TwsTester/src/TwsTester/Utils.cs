@@ -66,8 +66,9 @@ namespace TwsTester
         }
 
         /// <summary>
-        /// "11:22:33:44:55:66" gives 11 22 33 44 55 66, in the written order. Anything but six
-        /// two-digit hex bytes throws.
+        /// A Bluetooth address in the device's byte order, last written byte first:
+        /// "11:22:33:44:55:66" gives 66 55 44 33 22 11. Anything but six two-digit hex bytes
+        /// throws.
         /// </summary>
         public static byte[] toBdAddr(string bd_addr)
         {
@@ -76,7 +77,7 @@ namespace TwsTester
             {
                 throw new FormatException("bd_addr_format_error : " + bd_addr);
             }
-            return parts.Select(p => Convert.ToByte(p, 16)).ToArray();
+            return parts.Select(p => Convert.ToByte(p, 16)).Reverse().ToArray();
         }
 
         /// <summary>

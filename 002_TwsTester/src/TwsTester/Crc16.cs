@@ -1,0 +1,23 @@
+namespace TwsTester
+{
+    /// <summary>
+    /// The CRC16 of the device and its image files: CRC-16/CCITT-FALSE (polynomial 0x1021, initial
+    /// value 0xFFFF, no reflection, no final XOR).
+    /// </summary>
+    public static class Crc16
+    {
+        public static ushort ComputeCRC16(byte[] data)
+        {
+            ushort crc = 0xFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= (ushort)(b << 8);
+                for (int i = 0; i < 8; i++)
+                {
+                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+                }
+            }
+            return crc;
+        }
+    }
+}
