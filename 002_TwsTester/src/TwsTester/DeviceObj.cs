@@ -1527,6 +1527,7 @@ namespace TwsTester
                 // _loadedCount holds the bytes of images already finished. LoadedCount adds the
                 // running count of the current image to give overall progress.
                 _loadedCount += bytes.Count;
+                _loadMoreCount = 0;
             }
         }
         /// <summary>
@@ -2036,11 +2037,10 @@ namespace TwsTester
             ResReadInfo rri_ota_result = this.send_OTA_CMD(0x35, "ERASE_LOAD_REGION", timeout);
             if (rri_ota_result != null)
             {
-                if (rri_ota_result.result.Length >= 12)
+                if (rri_ota_result.result.Length >= 13)
                 {
                     // 0xFD in byte 12 means the device refuses to erase and throws
-                    // AW_HS_Oncall_Exception. The check reads byte 12 when the result is exactly
-                    // 12 bytes long, which is outside the array.
+                    // AW_HS_Oncall_Exception.
                     if (rri_ota_result.result[12] == 0xFD)
                     {
                         throw new AW_HS_Oncall_Exception("");
