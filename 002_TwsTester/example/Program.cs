@@ -52,11 +52,17 @@ namespace TwsTester.Example
                     }
                 });
                 update.Start();
-                while (!update.Join(200))
+                int shown = -1;
+                while (update.IsAlive)
                 {
-                    Console.WriteLine("progress: " + spp.getProgress() + "%");
+                    Thread.Sleep(20);
+                    int progress = spp.getProgress();
+                    if (progress != shown)
+                    {
+                        Console.WriteLine("progress: " + progress + "%");
+                        shown = progress;
+                    }
                 }
-                Console.WriteLine("progress: " + spp.getProgress() + "%");
                 Console.WriteLine("update_ex = " + result + ", " + spp.Headset_old_version + " -> " + spp.Headset_new_version);
                 Console.WriteLine("side: " + spp.AW_SPP_GET_GRS_STATUS());
                 Console.WriteLine("MCU_CODE version: " + spp.AW_GET_VERSION("MCU_CODE") + ", customer version: " + spp.AW_GET_CUST_VERSION("MCU_CODE"));
