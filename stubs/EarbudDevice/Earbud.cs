@@ -51,7 +51,6 @@ namespace EarbudDevice
         private readonly Dictionary<byte, uint[]> _dsp = new Dictionary<byte, uint[]>();
         private readonly byte[] _sensor = new byte[128];
         private readonly byte[] _ioLevels = new byte[5];
-        private readonly Dictionary<byte, byte[]> _settings = new Dictionary<byte, byte[]>();
         private readonly byte[][] _d25 = { new byte[32], new byte[32] };
         private readonly ushort[] _touchBase = { 0x0200, 0x0210 };
 
@@ -355,8 +354,8 @@ namespace EarbudDevice
                 case 0x62:
                 case 0x64:
                 case 0x65:
-                    _settings[opcode] = p;
-                    otaReply(f, OK);
+                    // Test mode and LED mode take 1 byte, LED currents 3, LED PWM 4.
+                    otaReply(f, p.Length == (opcode == 0x64 ? 3 : opcode == 0x65 ? 4 : 1) ? OK : FAIL);
                     break;
                 case 0x63:
                     otaReply(f, OK, _ioLevels);
