@@ -85,7 +85,7 @@ namespace TwsTester.Tests
             using (Device device = new Device(Device.Chip327))
             using (Proxy proxy = new Proxy(device.Port, null, f =>
             {
-                if (f[2] == 0x01 && (f[10] == 0x03 || (f[10] == 0x06 && f.Length == 21)))
+                if (f[2] == 0x01 && (f[10] == 0x03 || (f[10] == 0x06 && (f.Length == 21 || f.Length == 13))))
                 {
                     f = f.Take(f.Length - 1).ToArray();
                     f[8]--;
@@ -96,6 +96,9 @@ namespace TwsTester.Tests
                 DeviceObj dev = device.Connect(proxy.Port);
                 Assert.StartsWith("response_length_not_enough", Assert.Throws<Exception>(() => dev.send_ReadReg(0x40001000)).Message);
                 Assert.Equal("CMD_GET_FILESYSTEM_INDEX response error", Assert.Throws<Exception>(() => dev.send_OTA_CMD_GET_FILESYSTEM_INDEX(0)).Message);
+                // An erase reply without its status byte is not read past its end.
+                dev.send_OTA_MODE(true);
+                dev.send_OTA_CMD_ERASE_LOAD_REGION();
             }
         }
 
