@@ -80,7 +80,7 @@ namespace TwsTester.Tests
                 AW_WIN_SPP spp = open(device);
                 Assert.Equal("Audio Data  (0.2.0.1)", spp.setAWHeadsetImage(audio));
                 int progress = -1;
-                Thread watch = new Thread(() => { while (progress < 100) progress = Math.Max(progress, spp.getProgress()); });
+                Thread watch = new Thread(() => { while (progress < 100) progress = Math.Max(progress, spp.getProgress()); }) { IsBackground = true };
                 watch.Start();
 
                 Assert.Equal(0, spp.update_ex());
