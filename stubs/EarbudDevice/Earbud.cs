@@ -26,12 +26,6 @@ namespace EarbudDevice
         private const byte NONE = 0xFF;
         private const byte ON_CALL = 0xFD;
 
-        // MMI_P2P_STATE codes, sent in byte 10 of event-7 frames.
-        private const byte STATE_USER_POWER_OFF = 0x01;
-        private const byte STATE_TR_POWER_OFF = 0x11;
-        private const byte STATE_PROFILE_UPDATE = 0x50;
-        private const byte STATE_TR_ALL = 0x51;
-        private const byte STATE_CMD_RESPONSE = 0x80;
 
         private class Bud
         {
@@ -225,6 +219,9 @@ namespace EarbudDevice
             log(0x00, payload.ToArray());
         }
 
+        /// <summary>
+        /// An event-7 frame: the MMI_P2P_STATE code in byte 10, then its data.
+        /// </summary>
         private void mmiState(params byte[] state)
         {
             if (_mmiRegistered)
@@ -741,13 +738,13 @@ namespace EarbudDevice
             }
             else if (!uses279Commands && cmd == MMI_Commands.MMI_GET_CUR_VOL_IDX)
             {
-                send(0x07, 0xC0, new byte[] { STATE_CMD_RESPONSE, cmd, 0x00, OK, _volume, _scoVolume });
+                send(0x07, 0xC0, new byte[] { (byte)MMI_P2P_STATE.MMI_CMD_RESPONSE, cmd, 0x00, OK, _volume, _scoVolume });
             }
             else if (cmd == MMI_Commands_279.APP_MMI_POWER_OFF_PRESS)
             {
                 _poweredOn = false;
                 textLog("SET_PWR_OFF");
-                mmiState(uses279Commands ? STATE_TR_POWER_OFF : STATE_USER_POWER_OFF, 0);
+                mmiState(uses279Commands ? (byte)MMI_P2P_STATE.TR_MMI_STATE_POWER_OFF : (byte)MMI_P2P_STATE.USER_MMI_FSM_STATE_POWER_OFF, 0);
             }
             else if (cmd == MMI_Commands_279.APP_MMI_POWER_ON_PRESS)
             {
@@ -763,7 +760,7 @@ namespace EarbudDevice
             }
             else if (cmd == MMI_Commands.MMI_GET_ALL_STATE)
             {
-                mmiState(STATE_TR_ALL, (byte)(_poweredOn ? 1 : 0), (byte)(_onCall ? 1 : 0), (byte)(_linked ? 1 : 0));
+                mmiState((byte)MMI_P2P_STATE.TR_ALL_STATE, (byte)(_poweredOn ? 1 : 0), (byte)(_onCall ? 1 : 0), (byte)(_linked ? 1 : 0));
             }
         }
 
@@ -819,7 +816,7 @@ namespace EarbudDevice
                         byte[] remote = p[1] == 0 ? p.Skip(addrAt).Take(6).ToArray() : agent.nvds[1].Take(6).ToArray();
                         // HCI Connection Complete: status, handle, address, ACL, no encryption.
                         send(0x04, 0xC0, new byte[] { 0x04, 0x03, 0x0B, 0x00, 0x01, 0x00 }.Concat(remote).Concat(new byte[] { 0x01, 0x00 }));
-                        mmiState(STATE_PROFILE_UPDATE, _profiles);
+                        mmiState((byte)MMI_P2P_STATE.PROFILE_UPDATE, _profiles);
                     }
                     return;
                 case 0xE4:
@@ -831,7 +828,7 @@ namespace EarbudDevice
                     if (was)
                     {
                         send(0x04, 0xC0, new byte[] { 0x04, 0x05, 0x04, 0x00, 0x01, 0x00, 0x16 });
-                        mmiState(STATE_PROFILE_UPDATE, 0);
+                        mmiState((byte)MMI_P2P_STATE.PROFILE_UPDATE, 0);
                     }
                     return;
                 case 0xF0:
