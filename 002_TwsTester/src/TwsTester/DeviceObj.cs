@@ -1583,12 +1583,12 @@ namespace TwsTester
                     // Setting _pre_sent_count to 0 is not undone here. It stays in force for every
                     // later upload on this object until OTA_PreSentCount is set again.
                     _pre_sent_count = 0;
-                    this.writeFlashOTA2_imp(listBuf, true);
+                    this.writeFlashOTA2_imp(listBuf, has_update);
                 }
                 else if (ex.Message.StartsWith("CRC32 Error") || ex.Message.StartsWith("CRC Error"))
                 {
                     _log.log("retry_crc_error");
-                    this.writeFlashOTA2_imp(listBuf, true);
+                    this.writeFlashOTA2_imp(listBuf, has_update);
                     _log.log("retry_crc_ok");
                 }
 
@@ -1602,7 +1602,7 @@ namespace TwsTester
                             && this._hid != null && this._hid.getVendorType() == HID.VendorType.RTK)
                         {
                             this._hid.reconnect();
-                            this.writeFlashOTA2_imp(listBuf, true);
+                            this.writeFlashOTA2_imp(listBuf, has_update);
 
                             // A successful retry after reconnecting ends the call normally. If the
                             // reconnect or the retry throws, that error is only logged and the

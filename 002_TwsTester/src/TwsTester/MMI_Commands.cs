@@ -5,8 +5,7 @@ namespace TwsTester
 {
     /// <summary>
     /// The MMI commands of the chips before 279, as DeviceObj sends them. Once IS_279 is set, names
-    /// come from MMI_Commands_279; the line-control codes 0xF1-0xFA are named from that table in
-    /// both cases.
+    /// come from MMI_Commands_279; before that, a code this table lacks is named from that table.
     /// </summary>
     public class MMI_Commands
     {

@@ -127,11 +127,12 @@ namespace TwsTester.Tests
         {
             ReadImageFile rif = new ReadImageFile(Images.Full(false, Version, 1), true);
             int loads = 0;
+            int corruptedLoads = int.MaxValue;
             using (Device device = new Device())
             using (Proxy proxy = new Proxy(device.Port, f =>
             {
                 if (f[2] == 0x06 && f[6] == 0x36) loads++;
-                if (f[2] == 0x06 && f[6] == 0x37) f[7] ^= 0xFF;
+                if (f[2] == 0x06 && f[6] == 0x37 && loads <= corruptedLoads) f[7] ^= 0xFF;
                 return f;
             }))
             {
@@ -139,6 +140,12 @@ namespace TwsTester.Tests
                 Assert.Equal("CRC32 Error", Assert.Throws<Exception>(() => dev.writeFlashOTA2(rif.getImageList(false))).Message);
                 Assert.Equal(2, loads);
                 Assert.Equal("", dev.readImageVersion(ImageSignature.getImageSignature(FileSystemTable.ImageName.CUST_DEFAULT)));
+
+                // A load-only write whose first try is damaged is retried as it was: loaded, not applied.
+                corruptedLoads = 3;
+                dev.writeFlashOTA2(rif.getImageInfo(FileSystemTable.ImageName.MCU_CODE).data.ToList(), false);
+                Assert.Equal(4, loads);
+                Assert.Equal("", dev.readImageVersion(ImageSignature.MCU_Code));
             }
         }
 
