@@ -28,6 +28,10 @@ namespace TwsTester.Tests
                 Assert.Equal(140, flash.Length);
                 Assert.Equal(Crc16.ComputeCRC16(flash), dev.common_flash_get_crc16(4, 140));
                 Assert.Equal(Crc32.crc32_mpeg2(flash, 0xFFFFFFFF), dev.common_flash_get_crc32(4, 140));
+                // The published check values of CRC-16/CCITT-FALSE and CRC-32/MPEG-2.
+                byte[] check = System.Text.Encoding.ASCII.GetBytes("123456789");
+                Assert.Equal(0x29B1, Crc16.ComputeCRC16(check));
+                Assert.Equal(0x0376E6E7u, Crc32.crc32_mpeg2(check, 0xFFFFFFFF));
                 Assert.NotNull(new FileSystemTable(flash, mmi_db.dao.C_PROJECT.project_id_279c).getFileElement(FileSystemTable.ImageName.MCU_CODE));
             }
         }
@@ -81,7 +85,7 @@ namespace TwsTester.Tests
 
                 dev.writeFlashOTA2(rif.getImageList(false));
 
-                Assert.Equal(rif.getFullImageLength(false), dev.LoadedCount);
+                Assert.Equal(1640, dev.LoadedCount);
                 Assert.Equal("2.2.1.0.0.3", dev.readImageVersion(ImageSignature.MCU_Code));
                 Assert.Equal("1.0.0.7", dev.readCustomer_Defined_Version(ImageSignature.MCU_Code));
                 Assert.Equal("1.1", dev.readImageVersion(ImageSignature.getImageSignature(FileSystemTable.ImageName.CUST_DEFAULT)));

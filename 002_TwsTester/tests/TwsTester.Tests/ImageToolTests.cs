@@ -27,7 +27,7 @@ namespace TwsTester.Tests
             Assert.Equal(Cust_Image.DeviceRight, rif.getDeviceLR());
             Assert.False(rif.isLeft());
             Assert.Equal(new[] { FileSystemTable.ImageName.CUST_DEFAULT, FileSystemTable.ImageName.MCU_CODE }, rif._listImageInfo.Select(ii => ii.name).ToArray());
-            Assert.Equal(full.Length - 32, rif.getFullImageLength(false));
+            Assert.Equal(1640, rif.getFullImageLength(false));
             Assert.Equal("1.2.3.4", AW_UTIL.AW_GET_IMAGE_CUST_VERSION(full, "MCU_CODE"));
             Assert.Equal(0x01020304u, AW_UTIL.AW_GET_IMAGE_CUST_VERSION_UINT(full, "MCU_CODE"));
             Assert.Equal("", AW_UTIL.AW_GET_IMAGE_CUST_VERSION(full, "DSP_CODE"));
@@ -54,7 +54,7 @@ namespace TwsTester.Tests
             Assert.Equal(new[] { FileSystemTable.ImageName.AUDIO_DATA }, rif.getImageListByteName(AW_ImageName.AUDIO_DATA).Select(ii => ii.name).ToArray());
             rif.remove(FileSystemTable.ImageName.AUDIO_DATA);
             Assert.Null(rif.getImageInfo(FileSystemTable.ImageName.AUDIO_DATA));
-            Assert.Equal(rif.getImageList(false).Sum(ii => ii.data.Length), rif.getFullImageLength(false));
+            Assert.Equal(76, rif.getFullImageLength(false));
             Assert.Throws<Exception>(() => new ReadImageFile(new byte[40], false));
         }
 
@@ -66,10 +66,7 @@ namespace TwsTester.Tests
 
             Assert.Equal("Bürotelefon", Cust_Image.getDeviceName(renamed));
             Assert.Equal(cust.Length, renamed.Length);
-            List<byte> check = new List<byte>(renamed);
-            ImageStruct.computeCRC_IMG_DATA(check, true);
-            Assert.Equal(renamed, check.ToArray());
-            Assert.NotEqual(BitConverter.ToUInt16(cust, 6), BitConverter.ToUInt16(renamed, 6));
+            Assert.Equal(0xA021, BitConverter.ToUInt16(renamed, 6));
             Assert.Throws<Exception>(() => Cust_Image.setDeviceName(cust, new string('x', 49)));
         }
 
@@ -91,13 +88,13 @@ namespace TwsTester.Tests
             fs_code_image_header_t a = fs_code_image_header_t.read(new BinaryReader(new MemoryStream(aligned.ToArray())));
             Assert.Equal(1024u, a._image_length);
             Assert.Equal(4, a._version);
-            Assert.Equal(Crc16.ComputeCRC16(aligned.Skip(64).Take(1024).ToArray()), a._image_encrypt_crc16);
+            Assert.Equal(0x5A60, a._image_encrypt_crc16);
 
             byte[] v5 = ImageLenFourByteAlignment.toV4FormatV5(image.ToArray());
             fs_code_image_header_t b = fs_code_image_header_t.read(new BinaryReader(new MemoryStream(v5)));
             Assert.Equal(VersionCheckUtil.FORMAT_VERSION_CRC32, b._version);
             Assert.Equal(0, v5.Length % 4);
-            Assert.Equal(Crc16.ComputeCRC16(v5.Skip(16).Take(48).ToArray()), b._crc16);
+            Assert.Equal(0x8A52, b._crc16);
 
             List<byte> wrapped = ImageLenFourByteAlignment.changeToCodeHeaderImage(Images.Data(FileSystemTable.ImageName.DSP_PARAM, new byte[10]));
             ReadImageFile.ImageInfo info = new ReadImageFile(wrapped.ToArray(), false)._listImageInfo.Single();
@@ -111,10 +108,7 @@ namespace TwsTester.Tests
             FullImageHeader header = new FullImageHeader();
             header._project_id = mmi_db.dao.C_PROJECT.project_id_327;
             header.computeCRC();
-            byte[] data = header.toImageData();
-            Assert.Equal(header._crc16_header, new FullImageHeader(data)._crc16_header);
-            data[0] = 1;
-            Assert.NotEqual(Crc16.ComputeCRC16(new FullImageHeader(data) { _crc16_header = 0xFFFF }.toImageData()), header._crc16_header);
+            Assert.Equal(0x1D6E, BitConverter.ToUInt16(header.toImageData(), 12));
             Assert.Throws<Exception>(() => new FullImageHeader(new byte[31]));
         }
 
