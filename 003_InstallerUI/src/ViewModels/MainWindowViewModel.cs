@@ -547,7 +547,8 @@ namespace InstallerUI.ViewModels
         /// <summary>
         /// Moves a waiting state to its progressing state, then plans. Failed states do not plan
         /// here: they set a progressing state and re-run detection, and DetectComplete starts
-        /// planning because the state is then progressing.
+        /// planning because the state is then progressing. An up-to-date product or an
+        /// incompatible architecture plans nothing.
         /// </summary>
         private void StartProgress()
         {
@@ -579,6 +580,15 @@ namespace InstallerUI.ViewModels
                     // That's why we need to make some additional actions before an uninstall retry.
                     InstallState = InstallState.Uninstalling;
                     InstallerApp.Bootstrapper.Engine.Detect();
+                    return;
+
+                case InstallState.UpToDate:
+                case InstallState.InvalidArch:
+                    // A window, if shown, tells why; a silent run stops its dispatcher.
+                    if (InstallerApp.DisplayUiLevel != Display.Full && InstallerApp.DisplayUiLevel != Display.Passive)
+                    {
+                        InstallerApp.UiThreadDispatcher.InvokeShutdown();
+                    }
                     return;
             }
 

@@ -215,6 +215,13 @@ namespace InstallerUI.ViewModels
             else
             {
                 WixLogger.Trace("PlanCompleted with Error");
+                // Nothing is applied, so the failure is reported as the apply result, and a silent
+                // run stops its dispatcher as ApplyComplete does.
+                ApplyCompleteBroadcast?.Invoke(false);
+                if (InstallerApp.DisplayUiLevel != Display.Full && InstallerApp.DisplayUiLevel != Display.Passive)
+                {
+                    InstallerApp.UiThreadDispatcher.InvokeShutdown();
+                }
             }
         }
     }

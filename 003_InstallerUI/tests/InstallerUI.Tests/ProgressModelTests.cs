@@ -42,6 +42,8 @@ namespace InstallerUI.Tests
         public void PlanIsFollowedByOneApplyPerPlan()
         {
             var model = new ProgressModel(InstallState.Installing);
+            var results = new List<bool>();
+            model.ApplyCompleteBroadcast += results.Add;
 
             model.StartPlan();
             bootstrapper.PlanDone(0);
@@ -53,6 +55,7 @@ namespace InstallerUI.Tests
             bootstrapper.PlanDone(-1);
             Assert.Equal(1, Count("Apply("));
             Assert.Contains("PlanCompleted with Error", engine.LogLines);
+            Assert.Equal(new[] { false }, results);
             bootstrapper.PlanDone(0);
             Assert.Equal(2, Count("Apply("));
         }
