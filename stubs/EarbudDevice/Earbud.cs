@@ -783,7 +783,7 @@ namespace EarbudDevice
                 case Touch_Commands.TOUCH_TEST_MODE_IDLE: break;
                 default: status = 1; break;
             }
-            send(0x01, 0xC0, new[] { p[0], status }.Concat(data));
+            send(0x01, 0xC0, new[] { p[0], f[3], status }.Concat(data));
             if (_touchTest && p[0] == Touch_Commands.TOUCH_TEST_MODE_test_start)
             {
                 send(0x0C, 0xC0, new byte[] { 0x00 }.Concat(BitConverter.GetBytes((ushort)(_touchBase[0] + 0x40))).Concat(BitConverter.GetBytes(_touchBase[1])));

@@ -2465,17 +2465,20 @@ namespace TwsTester
         public void logTxRx()
         {
             this._islogTxRx = true;
-            _listTxRx.Clear();
+            lock (_listTxRx) _listTxRx.Clear();
         }
         public String removeTxRx()
         {
             StringBuilder sb = new StringBuilder();
-            foreach (String line in this._listTxRx)
+            lock (_listTxRx)
             {
-                sb.Append(line).Append(Environment.NewLine);
+                foreach (String line in this._listTxRx)
+                {
+                    sb.Append(line).Append(Environment.NewLine);
+                }
+                this._islogTxRx = false;
+                _listTxRx.Clear();
             }
-            this._islogTxRx = false;
-            _listTxRx.Clear();
             return sb.ToString();
         }
         public ICommandMsg AutoTestCmdMsg
@@ -2708,11 +2711,12 @@ namespace TwsTester
         {
             try
             {
-                while (this._isNetworkStreamRunning)
+                while (this._isNetworkStreamRunning && this._threadNetworkStream == Thread.CurrentThread)
                 {
                     Byte[] buf = new Byte[255];
-                    // Read blocks until data arrives. A read of 0 bytes loops again at once. The
-                    // loop ends only when the flag is cleared or Read throws, and the exception is
+                    // Read blocks until data arrives. A read of 0 bytes means the remote side
+                    // closed the stream. The loop also ends when the flag is cleared, when a newer
+                    // listener has replaced this one, or when Read throws, and the exception is
                     // logged.
                     Int32 len = this._network_stream.Read(buf, 0, buf.Length);
                     if (len > 0)
@@ -2720,6 +2724,10 @@ namespace TwsTester
                         Byte[] b = new Byte[len];
                         Array.Copy(buf, 0, b, 0, b.Length);
                         this.processing(b);
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
             }
@@ -2845,6 +2853,10 @@ namespace TwsTester
 
                 if (isNewLog)
                 {
+                    if (this._log != null)
+                    {
+                        this._log.closeLogFile();
+                    }
                     this._log = new LogBinMsg(portname, _devName, false);
                 }
                 if (this._log == null)
@@ -3262,7 +3274,7 @@ namespace TwsTester
                 }
                 if (this._islogTxRx && rm.event_type != 0x02)
                 {
-                    this._listTxRx.Add("<< " + BitConverter.ToString(rm.raw_data).Replace("-", " "));
+                    lock (_listTxRx) this._listTxRx.Add("<< " + BitConverter.ToString(rm.raw_data).Replace("-", " "));
                 }
             }
 
@@ -3546,11 +3558,14 @@ namespace TwsTester
 
                 if (this._islogTxRx)
                 {
-                    if (this._listTxRx.Count > 0)
+                    lock (_listTxRx)
                     {
-                        this._listTxRx.Add("");
+                        if (this._listTxRx.Count > 0)
+                        {
+                            this._listTxRx.Add("");
+                        }
+                        this._listTxRx.Add(">> " + BitConverter.ToString(command).Replace("-", " "));
                     }
-                    this._listTxRx.Add(">> " + BitConverter.ToString(command).Replace("-", " "));
                 }
             }
             catch (TimeoutException ex1)
@@ -4165,9 +4180,7 @@ namespace TwsTester
             rri_mmi.match_seq = new int[] { 0, 1, 2, 10, 13 };
             rri_mmi.match_data = new Byte[] { (byte)'P', (byte)'I', 0x01, 0x07, 0x00 };
             rbParser.addRRI(rri_mmi);
-            // The lock here is on this, while processing locks _listLastState. The clear is
-            // therefore not serialised with the receive thread's additions.
-            lock (this)
+            lock (this._listLastState)
             {
                 this._listLastState.Clear();
             }

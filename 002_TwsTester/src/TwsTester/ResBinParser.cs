@@ -630,12 +630,12 @@ namespace TwsTester
             ushort len = BitConverter.ToUInt16(_listBuf.GetRange(8, 2).ToArray(), 0);
 
             // A length over 1024 means the header is bad. Only those 10 bytes are dropped, and the
-            // next call searches for a new 0x50 0x49 marker.
+            // search for a new 0x50 0x49 marker starts again at once.
             if (len > 1024)
             {
                 _log.log("[ERROR2]" + BitConverter.ToString(_listBuf.GetRange(0, 10).ToArray()));
                 _listBuf.RemoveRange(0, 10);
-                return null;
+                return fetchNext();
             }
 
 

@@ -177,13 +177,13 @@ namespace TwsTester
                 return false;
             }
 
-            if (result.Length < 12)
+            if (result.Length < 13)
             {
                 return false;
             }
 
-            // Success is byte 11 being zero, which is a header byte and not a payload status.
-            return result[11] == 0x00;
+            // Byte 11 is the command's sequence; the status follows it in byte 12.
+            return result[12] == 0x00;
         }
 
         public bool isCT03DebugOK( byte debug_cmd , int timeout = 3000)

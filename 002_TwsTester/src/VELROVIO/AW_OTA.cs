@@ -8,8 +8,8 @@ using TwsTester.util.bth;
 namespace VELROVIO
 {
     /// <summary>
-    /// Carries an optional AW_ErrorCode next to the message; the code-only constructor leaves the
-    /// base message unset.
+    /// Carries an optional AW_ErrorCode next to the message; the code-only constructor takes the
+    /// code's name as the message.
     /// </summary>
     public class AW_Exception : System.Exception
     {
@@ -25,7 +25,7 @@ namespace VELROVIO
 
         }
 
-        public AW_Exception(VELROVIO.AW_ErrorCode code)
+        public AW_Exception(VELROVIO.AW_ErrorCode code) : base(code.ToString())
         {
             this._errorCode = code;
         }

@@ -620,9 +620,10 @@ namespace ZENLEVIO
                 // Zeroed so progress does not show a stale headset/dongle total while the USB
                 // receiver updates.
                 this._total_image_length = 0;
-                // This depends on _vendorType having been set by connectHid inside update_aw.
-                // update_aw resets it when it closes the link, and it stays none if update_aw
-                // returned early. In those cases this does nothing.
+                // update_aw resets _vendorType when it closes the link, and leaves it none if it
+                // returned early, so the receiver is looked up again when a receiver file is set.
+                if (this._filename_rtk_fw != null || this._filename_holtek_fw != null)
+                    this.checkHIDType();
                 this.update_usb();
             }
             catch (AW_Exception ex)
@@ -677,6 +678,8 @@ namespace ZENLEVIO
                 }
                 catch (Exception ex)
                 {
+                    this.IsUpdateFailUSB = true;
+                    this.USB_new_version = "Update Fail : " + ex.Message;
                     throw new AW_Exception(AW_ErrorCode.update_usb_fail, ex.Message);
                 }
             }

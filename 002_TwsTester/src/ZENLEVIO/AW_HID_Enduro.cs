@@ -535,14 +535,14 @@ namespace ZENLEVIO
                 return "";
             }
             ReadImageFile rif = new ReadImageFile(File.ReadAllBytes(filename), true);
+            if (!rif.isFullImage())
+            {
+                throw new Exception("Not VELVEREN Headset Image File");
+            }
             String str = rif.getImageInfo(FileSystemTable.ImageName.MCU_CODE).image_version;
             if (!str.StartsWith("2.2"))
             {
                 throw new Exception("Not VELVEREN Headset Image : " + str);
-            }
-            if (!rif.isFullImage())
-            {
-                throw new Exception("Not VELVEREN Headset Image File");
             }
             _rif_headset2 = rif;
 

@@ -1603,7 +1603,7 @@ namespace ZENLEVIO
                         //remote_disconnect = 0x01,
                         if (rm.raw_data != null && rm.raw_data.Length == 12 && rm.event_type == 0x0E && rm.raw_data[10] == 0xE3)
                         {
-                            HID_Connection_Status status = rm.raw_data[11] == 0x01 ? HID_Connection_Status.Connected : HID_Connection_Status.Disconnect;
+                            HID_Connection_Status status = rm.raw_data[11] == 0x01 ? HID_Connection_Status.Disconnect : HID_Connection_Status.Connected;
                             onConnectionStatusChanged?.Invoke(this,status);
                         }
                     }

@@ -39,7 +39,7 @@ namespace TwsTester.Tests
 
                 Assert.True(SpinWait.SpinUntil(() => report != null, 3000));
                 Assert.Equal(0x0240, BitConverter.ToUInt16(report.getData(), 1));
-                Assert.Equal(0x0200, BitConverter.ToUInt16(baseCount.result, 12));
+                Assert.Equal(0x0200, BitConverter.ToUInt16(baseCount.result, 13));
                 Assert.Throws<Exception>(() => dev.send_TOUCH_command(0x77));
             }
         }

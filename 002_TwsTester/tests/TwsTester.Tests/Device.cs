@@ -47,7 +47,7 @@ namespace TwsTester.Tests
         }
 
         /// <summary>
-        /// Closes dev on Dispose: its stream listener spins once the device has gone.
+        /// Closes dev on Dispose.
         /// </summary>
         public DeviceObj Closed(DeviceObj dev)
         {

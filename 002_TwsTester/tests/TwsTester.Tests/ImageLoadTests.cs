@@ -30,7 +30,7 @@ namespace TwsTester.Tests
 
         /// <summary>
         /// The downloader reads the versions out of the receiver's script; a script whose image
-        /// is missing is not a USB image.
+        /// is missing is not a USB image. An update of the receiver alone looks for the receiver.
         /// </summary>
         [Fact]
         public void ReceiverImageIsCheckedByTheDownloader()
@@ -48,6 +48,11 @@ namespace TwsTester.Tests
             Assert.Equal(new[] { "receiver.scr : FW Version=1.4.2", "receiver.scr : Cust. Version=0.9" }, steps);
             Assert.Equal(AW_ErrorCode.not_usb_image, Assert.Throws<AW_Exception>(() => update.setHoltekDongleImage(Path.Combine(dir, "lost.scr"))).ErrorCode);
             update.onFWUpdateMessageEvent -= steps.Add;
+
+            update.clearAWHeadsetImage1();
+            update.clearAWHeadsetImage2();
+            Assert.Equal(AW_ErrorCode.device_not_found, Assert.Throws<AW_Exception>(() => update.update()).ErrorCode);
+            update.setHoltekDongleImage(null);
         }
 
         [Fact]

@@ -120,12 +120,14 @@ namespace TwsTester.Tests
         {
             VersionCheckUtil.checkChipImageVersion(Device.Chip279, "2.2.1.0.0.3");
             VersionCheckUtil.checkChipImageVersion(Device.Chip327, "4.1.0.0.0.0");
+            VersionCheckUtil.checkChipImageVersion(VersionCheckUtil.CHIP_ID_VERSION_279_A, "2.1.0.0.0.0");
             Assert.Equal("DUT Not PAU18xx Series", Assert.Throws<Exception>(() => VersionCheckUtil.checkChipImageVersion(Device.Chip327, "2.2.1.0.0.3")).Message);
             Assert.StartsWith("Unknown Image Version", Assert.Throws<Exception>(() => VersionCheckUtil.checkChipImageVersion(Device.Chip279, "9.9.9")).Message);
 
             Assert.True(VersionCheckUtil.isChipIdMCUCodeMatch(Device.Chip279, "2.200.0.0.0.0"));
             Assert.False(VersionCheckUtil.isChipIdMCUCodeMatch(Device.Chip281, "3.2.0.0.0.0"));
             Assert.True(VersionCheckUtil.isChipIdMCUCodeMatch(Device.Chip281, "3.100.0.0.0.0"));
+            Assert.False(VersionCheckUtil.isChipIdMCUCodeMatch(VersionCheckUtil.CHIP_ID_VERSION_281_C, "2.2.1.0.0.3"));
 
             Assert.Equal(mmi_db.dao.C_PROJECT.project_id_279c_dongle, VersionCheckUtil.toProjectId("2.100.1.0.0.0"));
             Assert.Equal(mmi_db.dao.C_PROJECT.project_id_327, VersionCheckUtil.toProjectId("4.7.0.0.0.0"));

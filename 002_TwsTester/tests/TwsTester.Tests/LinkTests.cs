@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace TwsTester.Tests
@@ -71,6 +73,25 @@ namespace TwsTester.Tests
             Assert.Equal("OTA_CMD_STORAGE_READ fail", Assert.Throws<Exception>(() => dev.getChipID()).Message);
             dev.close();
             silent.Stop();
+        }
+
+        /// <summary>
+        /// The stream listener ends when the device closes its side, instead of spinning on empty
+        /// reads.
+        /// </summary>
+        [Fact]
+        public void ListenerEndsWhenTheDeviceClosesTheLink()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            DeviceObj dev = new DeviceObj();
+            dev.enableNetworkStreamMode(new TcpClient("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port).GetStream());
+            Thread listener = (Thread)typeof(DeviceObj).GetField("_threadNetworkStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dev);
+
+            server.AcceptTcpClient().Close();
+            Assert.True(listener.Join(3000));
+            dev.close();
+            server.Stop();
         }
     }
 }

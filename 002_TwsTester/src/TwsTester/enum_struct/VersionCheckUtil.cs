@@ -100,6 +100,13 @@ namespace TwsTester.enum_struct
                     throw new Exception("DUT Not PAU18xx Series");
                 }
             }
+            else if (is279image(image_version))
+            {
+                if (!is279(chip_id))
+                {
+                    throw new Exception("DUT Not PAU18xx Series");
+                }
+            }
             else if (is281Cimage(image_version))
             {
                 if (!is281c(chip_id))
@@ -220,9 +227,7 @@ namespace TwsTester.enum_struct
             }
             else if (is281c(chip_id)) // 281C
             {
-                // Unlike the other branches, the first part is not checked here; only the second
-                // part must be 2 or 101.
-                return mcu_version[1] == image_version_MAIN_281C || mcu_version[1] == image_version_MAIN_281C_dongle; // 281,2,101(281C_dongle)
+                return mcu_version[0] == 3 && (mcu_version[1] == image_version_MAIN_281C || mcu_version[1] == image_version_MAIN_281C_dongle); // 281,2,101(281C_dongle)
             }
             else if (is281(chip_id)) // 281
             {

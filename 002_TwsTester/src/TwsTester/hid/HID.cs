@@ -88,7 +88,7 @@ namespace TwsTester.hid
             _islogTxRx = true;
             // Logging covers the frames written and read from this call until removeTxRx, which
             // returns the lines and stops logging.
-            _listTxRx.Clear();
+            lock (_listTxRx) _listTxRx.Clear();
         }
 
         public int countTxRx()
@@ -98,13 +98,16 @@ namespace TwsTester.hid
         public string removeTxRx()
         {
             StringBuilder sb = new StringBuilder();
-            foreach (string s in _listTxRx)
+            lock (_listTxRx)
             {
-                sb.Append(s).Append(Environment.NewLine);
-            }
+                foreach (string s in _listTxRx)
+                {
+                    sb.Append(s).Append(Environment.NewLine);
+                }
 
-            _islogTxRx = false;
-            _listTxRx.Clear();
+                _islogTxRx = false;
+                _listTxRx.Clear();
+            }
             return sb.ToString();
         }
 
@@ -130,9 +133,12 @@ namespace TwsTester.hid
 
                 if (_islogTxRx)
                 {
-                    if (_listTxRx.Count > 0)
-                        _listTxRx.Add("");
-                    _listTxRx.Add(">> " + BitConverter.ToString(data).Replace("-", " "));
+                    lock (_listTxRx)
+                    {
+                        if (_listTxRx.Count > 0)
+                            _listTxRx.Add("");
+                        _listTxRx.Add(">> " + BitConverter.ToString(data).Replace("-", " "));
+                    }
                 }
             }
             catch (System.ComponentModel.Win32Exception ex2)
@@ -207,10 +213,11 @@ namespace TwsTester.hid
                         List<byte> body_list = new List<byte>();
                         // Bytes 3 and 7 of the header are written from this batch. Byte 2 is the
                         // payload length plus 5 and the final header byte is the payload length,
-                        // so a 3-byte chunk gives 01 11 08 00 06 1d 00 03. Each chunk is at most
+                        // so a 3-byte chunk gives 01 11 08 00 06 1d 00 03. Byte 4 is the feature ID
+                        // the dock announced (0x06 until it announces one). Each chunk is at most
                         // OutputReportLength - 8 bytes, which together with the 8 header bytes
                         // fills one report.
-                        body_list.AddRange(new byte[] { 0x01, 0x11, (byte)(s_list.Count + 5), 0x00, 0x06, 0x1d, 0x00, (byte)s_list.Count });//payload_length
+                        body_list.AddRange(new byte[] { 0x01, 0x11, (byte)(s_list.Count + 5), 0x00, _logi_dock_feature_id, 0x1d, 0x00, (byte)s_list.Count });//payload_length
                         body_list.AddRange(s_list);
                         hid_write(body_list.ToArray());
                     }
@@ -447,9 +454,12 @@ namespace TwsTester.hid
 
                 if (_islogTxRx)
                 {
-                    if (_listTxRx.Count > 0)
-                        _listTxRx.Add("");
-                    _listTxRx.Add(">> " + BitConverter.ToString(buf).Replace("-", " "));
+                    lock (_listTxRx)
+                    {
+                        if (_listTxRx.Count > 0)
+                            _listTxRx.Add("");
+                        _listTxRx.Add(">> " + BitConverter.ToString(buf).Replace("-", " "));
+                    }
                 }
 
                 byte[] ret = ystech_get_status_report();
@@ -510,7 +520,7 @@ namespace TwsTester.hid
 
             if (_islogTxRx)
             {
-                _listTxRx.Add("<< " + BitConverter.ToString(retBuffer).Replace("-", " "));
+                lock (_listTxRx) _listTxRx.Add("<< " + BitConverter.ToString(retBuffer).Replace("-", " "));
             }
 
             // Byte 1 of the status report is the verdict: 0x4F returns the report and 0x46 throws
@@ -590,7 +600,7 @@ namespace TwsTester.hid
             bool ret = HID_WIN.HidD_GetInputReport(_hDevice, retBuffer, retBuffer.Length);
 
             if(_islogTxRx & ret)
-                _listTxRx.Add("<< " + BitConverter.ToString(retBuffer).Replace("-", " "));
+                lock (_listTxRx) _listTxRx.Add("<< " + BitConverter.ToString(retBuffer).Replace("-", " "));
 
             if (ret)
                 return retBuffer;
@@ -729,6 +739,7 @@ namespace TwsTester.hid
 
         private void connecting(string path)
         {
+            _path = path;
             if (_vendorType == VendorType.AWTXh)
             {
                 connect(path);
@@ -768,11 +779,12 @@ namespace TwsTester.hid
             else if (_vendorType == VendorType.AWTXhm)
             {
                 // The hybrid type is probed as AWTXh by reading its firmware version. If the probe
-                // fails, _vendorType remains AWTXh and the opened handle is not closed here.
+                // fails, _vendorType remains AWTXh and the opened handle is closed.
                 if(tryConnect_AWTXh(path))
                 {
                     return;
                 }
+                close();
                 throw new Exception("HID type can not be detected");
             }
             else
@@ -852,19 +864,18 @@ namespace TwsTester.hid
                 UInt32 ret = 0;
                 for (int i = 0; i < vs.Length; i++)
                 {
-                    // Each part is weighted by 10^(parts - index), so "1.4.6" gives 1000 + 400 +
-                    // 60 = 1460. A part of 10 or more spills into the next digit, and the value
-                    // depends on how many parts there are.
-                    ret += (UInt32)(Convert.ToInt32(vs[i]) * Math.Pow(10, vs.Length - i));
+                    // Each part is weighted by 1000^(2 - index), so "1.4.6" gives 1004006 and "2.0"
+                    // gives 2000000. Parts up to 999 keep to their own three digits.
+                    ret += (UInt32)(Convert.ToInt32(vs[i]) * Math.Pow(1000, 2 - i));
                 }
 
                 return ret;
             }
             catch(Exception)
             {
-                // A version string that cannot be parsed returns 1460, the V1.4.6 threshold, so
+                // A version string that cannot be parsed returns 1004006, the V1.4.6 threshold, so
                 // the power-saving command is still sent.
-                return 1460;
+                return 1004006;
             }
         }
 
@@ -939,6 +950,7 @@ namespace TwsTester.hid
         private void close_only(IntPtr ip)
         {
             HID_WIN.CloseHandleX(ip);
+            _hDevice = IntPtr.Zero;
             _isConnected = false;
             _hidStream = null;
         }
@@ -1115,7 +1127,7 @@ namespace TwsTester.hid
                                 onDataNotification.Invoke(new_byte);
                             if (_islogTxRx)
                             {
-                                _listTxRx.Add("<< " + BitConverter.ToString(new_byte).Replace("-", " "));
+                                lock (_listTxRx) _listTxRx.Add("<< " + BitConverter.ToString(new_byte).Replace("-", " "));
                             }
                         }
                     }
@@ -1212,6 +1224,7 @@ namespace TwsTester.hid
                 _log.log("CreateFile_ing=" + path);
                 IntPtr handle = HID_WIN.CreateFile(path, 0xC0000000 /*Read Write */, 0x3 /* ShareMode Read Write*/, 0, 0x03, 0x40000000 /* Overlapped */, 0);
                 if (INVALID_HANDLE_VALUE == handle) throw new Exception("invalid device");
+                _hDevice = handle;
                 _log.log("CreateFile_ok=" + handle);
                 IntPtr PreparsedData;
                 HID_WIN.HidD_GetPreparsedData(handle, out PreparsedData);
@@ -1233,7 +1246,6 @@ namespace TwsTester.hid
                 }
                 _hidStream = new FileStream(new SafeFileHandle(handle, false), FileAccess.ReadWrite, InputReportLength, true);
                 _log.log("create_FileStream_ok");
-                _hDevice = handle;
                 _isConnected = true;
                 _vendorType = VendorType.RTK;
                 BeginAsyncRead();
@@ -1369,10 +1381,13 @@ namespace TwsTester.hid
 
                 if (_islogTxRx)
                 {
-                    if (_listTxRx.Count > 0)
-                        _listTxRx.Add("");
-                    _listTxRx.Add(cmd_name);
-                    _listTxRx.Add(">> " + BitConverter.ToString(buf).Replace("-", " "));
+                    lock (_listTxRx)
+                    {
+                        if (_listTxRx.Count > 0)
+                            _listTxRx.Add("");
+                        _listTxRx.Add(cmd_name);
+                        _listTxRx.Add(">> " + BitConverter.ToString(buf).Replace("-", " "));
+                    }
                 }
 
                 // Waking the RX thread here makes it poll for the reply data that follows the ACK.
@@ -1440,7 +1455,7 @@ namespace TwsTester.hid
                         _log.log("[HID_RX]" + BitConverter.ToString(buf));
                         if (_islogTxRx)
                         {
-                            _listTxRx.Add("<< " + BitConverter.ToString(buf).Replace("-", " "));
+                            lock (_listTxRx) _listTxRx.Add("<< " + BitConverter.ToString(buf).Replace("-", " "));
                         }
                         byte[] new_byte = new byte[rx_len];
                         Array.Copy(buf, 1, new_byte, 0, rx_len);

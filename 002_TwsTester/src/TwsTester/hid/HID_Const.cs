@@ -349,22 +349,19 @@ namespace TwsTester.hid
                 LogBinMsg.getLog().log("\tattributes.ProductID=0x" + myHidAttributes.ProductID.ToString("X"));
 
                 // Each string buffer is 4096 - 3 = 4093 bytes, read as UTF-16 up to the first
-                // null.
+                // null. A string the device does not have reads as empty.
                 IntPtr stringBuffer = Marshal.AllocHGlobal(4096 - 3);
-                HID_WIN.HidD_GetSerialNumberString(handle, stringBuffer, 4096 - 3);
-                string SerialNumberString = Marshal.PtrToStringUni(stringBuffer);
+                string SerialNumberString = HID_WIN.HidD_GetSerialNumberString(handle, stringBuffer, 4096 - 3) ? Marshal.PtrToStringUni(stringBuffer) : "";
                 Marshal.FreeHGlobal(stringBuffer);
                 LogBinMsg.getLog().log("\tSerialNumberString=" + SerialNumberString);
 
                 IntPtr ManufacturerString_stringBuffer = Marshal.AllocHGlobal(4096 - 3);
-                HID_WIN.HidD_GetManufacturerString(handle, ManufacturerString_stringBuffer, 4096 - 3);
-                string ManufacturerString = Marshal.PtrToStringUni(ManufacturerString_stringBuffer);
+                string ManufacturerString = HID_WIN.HidD_GetManufacturerString(handle, ManufacturerString_stringBuffer, 4096 - 3) ? Marshal.PtrToStringUni(ManufacturerString_stringBuffer) : "";
                 Marshal.FreeHGlobal(ManufacturerString_stringBuffer);
                 LogBinMsg.getLog().log("\tManufacturerString=" + ManufacturerString);
 
                 IntPtr ProductString_stringBuffer = Marshal.AllocHGlobal(4096 - 3);
-                HID_WIN.HidD_GetProductString(handle, ProductString_stringBuffer, 4096 - 3);
-                string ProductString = Marshal.PtrToStringUni(ProductString_stringBuffer);
+                string ProductString = HID_WIN.HidD_GetProductString(handle, ProductString_stringBuffer, 4096 - 3) ? Marshal.PtrToStringUni(ProductString_stringBuffer) : "";
                 Marshal.FreeHGlobal(ProductString_stringBuffer);
                 LogBinMsg.getLog().log("\tProductString=" + ProductString);
 

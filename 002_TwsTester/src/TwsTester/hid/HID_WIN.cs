@@ -68,7 +68,7 @@ namespace TwsTester.hid
 
         /// <summary>
         /// With Pack = 2, Marshal.SizeOf gives 4 + 2 = 6. That is the cbSize GetHidDeviceList
-        /// writes. devicePath only covers the first character; the full path is read from offset 4
+        /// writes in a 32-bit process. devicePath only covers the first character; the full path is read from offset 4
         /// of the buffer.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 2)]
@@ -369,9 +369,8 @@ namespace TwsTester.hid
 
 
         /// <summary>
-        /// The keys keep uppercase hex after a lowercase prefix, for example 0x46D gives
-        /// "vid_046D". IndexOf below is case-sensitive, so only paths containing exactly that text
-        /// match.
+        /// Keys are zero-padded lowercase hex, for example 0x46D gives "vid_046d". The path is
+        /// lowercased too, so the match ignores case.
         /// </summary>
         public static List<string> GetHidDeviceList(UInt32 vid, UInt32 pid) {
 
@@ -380,9 +379,9 @@ namespace TwsTester.hid
             Guid HidGuid = Guid.Empty;
 
             string key_vid = "vid_" +
-                            vid.ToString("X").PadLeft(4, '0');
+                            vid.ToString("X").PadLeft(4, '0').ToLower();
             string key_pid = "pid_" +
-                             pid.ToString("X").PadLeft(4, '0');
+                             pid.ToString("X").PadLeft(4, '0').ToLower();
             LogBinMsg.getLog().log("key_vid=" + key_vid);
             LogBinMsg.getLog().log("key_pid=" + key_pid);
 
@@ -395,36 +394,48 @@ namespace TwsTester.hid
                 SP_DEVICE_INTERFACE_DATA DeviceInterfaceData =
                        new SP_DEVICE_INTERFACE_DATA();
 
-                
+                // The native reserved field is pointer-sized: a 64-bit process takes the 32-byte
+                // layout.
+                SP_DEVICE_INTERFACE_DATA_64 DeviceInterfaceData64 =
+                       new SP_DEVICE_INTERFACE_DATA_64();
                 DeviceInterfaceData.cbSize = Marshal.SizeOf(DeviceInterfaceData);
+                DeviceInterfaceData64.cbSize = Marshal.SizeOf(DeviceInterfaceData64);
 
                 // Always tries all 64 indices. A failure at one index skips it rather than ending
                 // the loop, and interfaces past index 63 are never visited.
                 for (UInt32 MemberIndex = 0; MemberIndex < MAX_USB_DEVICES; MemberIndex++) {
-                    if (true == SetupDiEnumDeviceInterfaces((DeviceInfoSet),
+                    if (IntPtr.Size == 8 ? SetupDiEnumDeviceInterfaces64(DeviceInfoSet,
+                                            IntPtr.Zero, ref HidGuid, MemberIndex,
+                                            ref DeviceInterfaceData64) :
+                        true == SetupDiEnumDeviceInterfaces((DeviceInfoSet),
                                             IntPtr.Zero, ref HidGuid, MemberIndex,
                                             ref DeviceInterfaceData)) {
 
                         Int32 Length = 0;
 
 
-                        SetupDiGetDeviceInterfaceDetail(
-                          DeviceInfoSet,
-                          ref DeviceInterfaceData,
-                          IntPtr.Zero,
-                          Length,
-                          ref Length,
-                          null);
+                        if (IntPtr.Size == 8)
+                            SetupDiGetDeviceInterfaceDetail64(DeviceInfoSet,
+                              ref DeviceInterfaceData64, IntPtr.Zero, Length, ref Length, null);
+                        else
+                            SetupDiGetDeviceInterfaceDetail(
+                              DeviceInfoSet,
+                              ref DeviceInterfaceData,
+                              IntPtr.Zero,
+                              Length,
+                              ref Length,
+                              null);
 
 
                         IntPtr detailDataBuffer
                           = Marshal.AllocHGlobal(Length);
 
-                        // The header written here carries cbSize = 6 in the buffer's first 4
-                        // bytes. The path is then read from offset 4.
+                        // The header written here carries cbSize in the buffer's first 4 bytes:
+                        // 6 in a 32-bit process, 8 (padded) in a 64-bit one. The path is then
+                        // read from offset 4.
                         SP_DEVICE_INTERFACE_DETAIL_DATA detailData =
                                 new SP_DEVICE_INTERFACE_DETAIL_DATA();
-                        detailData.cbSize =
+                        detailData.cbSize = IntPtr.Size == 8 ? 8 :
                                   Marshal.SizeOf(typeof
                                   (SP_DEVICE_INTERFACE_DETAIL_DATA));
                         Marshal.StructureToPtr(detailData,
@@ -432,13 +443,16 @@ namespace TwsTester.hid
 
                           
 
-                        if (true == SetupDiGetDeviceInterfaceDetail(
+                        if (IntPtr.Size == 8 ? SetupDiGetDeviceInterfaceDetail64(
+                                DeviceInfoSet, ref DeviceInterfaceData64,
+                                detailDataBuffer, Length, ref Length, null) :
+                            true == SetupDiGetDeviceInterfaceDetail(
                                 DeviceInfoSet, ref DeviceInterfaceData,
                                 detailDataBuffer, Length, ref Length, null)) {
 
                             string path = Marshal.PtrToStringAuto(
-                                   new IntPtr(detailDataBuffer.ToInt32() + 4));
-                            if (path.IndexOf(key_vid) != -1 && path.IndexOf(key_pid) != -1) {
+                                   new IntPtr(detailDataBuffer.ToInt64() + 4));
+                            if (path.ToLower().IndexOf(key_vid) != -1 && path.ToLower().IndexOf(key_pid) != -1) {
                                 list.Add(path);
                             }
 

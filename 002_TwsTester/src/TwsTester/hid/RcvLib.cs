@@ -63,11 +63,12 @@ namespace TwsTester.hid
 
             Console.WriteLine("UpdateFW_USB...");
             byte[] rr = File.ReadAllBytes(fn);
-            // The unmanaged copy is never passed to the native call and never freed; the managed
-            // array is what gets sent.
+            // The unmanaged copy is not passed to the native call, the managed array is what gets
+            // sent; the copy is freed once the call returns.
             IntPtr ptMarshal = System.Runtime.InteropServices.Marshal.AllocHGlobal(rr.Length);
             System.Runtime.InteropServices.Marshal.Copy(rr, 0, ptMarshal, rr.Length);
             int result = UpdateFW_USB((UInt32)VID, (UInt32)PID, rr, (UInt32)rr.Length);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(ptMarshal);
             Console.WriteLine("UpdateFW_USB_result=" + result.ToString());
             return result == 0;
         }
