@@ -1291,7 +1291,7 @@ namespace TwsTester
         {
             byte[] b = this.readCustomer_Defined_Version_bytes(sign);
             // Four 0xFF bytes read as Int32 −1, the "no version" marker.
-            if (b.Length == 0 || BitConverter.ToInt32(b, 0) == -1)
+            if (b.Length == 0 || (b.Length >= 4 && BitConverter.ToInt32(b, 0) == -1))
             {
                 return "";
             }

@@ -117,15 +117,15 @@ namespace TwsTester.hid
         /// <param name="data"></param>
         public void write_raw_command(byte[] data)
         {
+            if (data == null) throw new Exception("no_data");
+
+            // Data longer than one output report is rejected, and shorter data is zero-filled
+            // up to the report length, because HID writes must be exactly one report.
+            if (data.Length > OutputReportLength)
+                throw new Exception("Exceed Length : " + OutputReportLength);
+
             try
             {
-                if (data == null) throw new Exception("no_data");
-
-                // Data longer than one output report is rejected, and shorter data is zero-filled
-                // up to the report length, because HID writes must be exactly one report.
-                if (data.Length > OutputReportLength)
-                    throw new Exception("Exceed Length : " + OutputReportLength);
-
                 data = Utils.fillData(data, OutputReportLength, 0x00);
 
                 if (_hidStream == null) throw new Exception("No HID connection");
@@ -250,11 +250,11 @@ namespace TwsTester.hid
 
         public void hid_write(byte[] cmd)
         {
+            if (cmd == null) throw new Exception("no_data");
+            if (cmd.Length > OutputReportLength) throw new Exception("exceed OutputReportLength=" + OutputReportLength);
             try
             {
                 if (_hidStream == null) throw new Exception("No HID connection");
-                if (cmd == null) throw new Exception("no_data");
-                if (cmd.Length > OutputReportLength) throw new Exception("exceed OutputReportLength=" + OutputReportLength);
 
                 byte[] buf = cmd;
                 // Shorter commands are copied into a zero-filled buffer of full report length, and
@@ -1106,10 +1106,10 @@ namespace TwsTester.hid
                     {
                         if (buf[0] == 0x06)
                         {
-                            _rtk_ack.IS_ACK = true;
-                            _rtk_ack.IS_OK = (buf[1] == 0x5A);
                             lock (_rtk_ack)
                             {
+                                _rtk_ack.IS_ACK = true;
+                                _rtk_ack.IS_OK = (buf[1] == 0x5A);
                                 System.Threading.Monitor.Pulse(_rtk_ack);
                             }
                         }
@@ -1556,12 +1556,11 @@ namespace TwsTester.hid
             public void wait(int timeout = 3000)
             {
                 // Pulse is not remembered, so an ACK that arrives before Wait is entered would be
-                // lost. Checking IS_ACK first skips the wait when the ACK has already come. IS_ACK
-                // is set outside the lock, so an ACK landing between the check and the Wait is
-                // seen only when the timeout expires.
-                if (IS_ACK == false)
+                // lost. Checking IS_ACK first skips the wait when the ACK has already come. The
+                // reader sets IS_ACK and IS_OK under this lock, so both are seen together.
+                lock ( this )
                 {
-                    lock ( this )
+                    if (IS_ACK == false)
                     {
                         System.Threading.Monitor.Wait(this, timeout);
                     }
