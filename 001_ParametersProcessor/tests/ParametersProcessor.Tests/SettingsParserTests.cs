@@ -14,22 +14,22 @@ namespace ParametersProcessor.Tests
    /// </summary>
    public class SettingsParserTests : IDisposable
    {
-      private static readonly string File_ = LocateSettingsFile();
+      private static readonly string SettingsFile = LocateSettingsFile();
       private readonly byte[] original;
       private readonly List<string> log = new List<string>();
 
       public SettingsParserTests()
       {
-         original = File.Exists(File_) ? File.ReadAllBytes(File_) : null;
-         File.Delete(File_);
+         original = File.Exists(SettingsFile) ? File.ReadAllBytes(SettingsFile) : null;
+         File.Delete(SettingsFile);
       }
 
       public void Dispose()
       {
          if (original != null)
-            File.WriteAllBytes(File_, original);
+            File.WriteAllBytes(SettingsFile, original);
          else
-            File.Delete(File_);
+            File.Delete(SettingsFile);
       }
 
       /// <summary>The settings.json two folders below CommonApplicationData that Process writes.</summary>
@@ -54,7 +54,7 @@ namespace ParametersProcessor.Tests
       {
          var data = pairs.Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
          Assert.True(SettingsParser.Process(data, log.Add));
-         return JObject.Parse(File.ReadAllText(File_));
+         return JObject.Parse(File.ReadAllText(SettingsFile));
       }
 
       [Fact]
@@ -72,7 +72,7 @@ namespace ParametersProcessor.Tests
       [Fact]
       public void ExistingFileIsMergedAndGainsAFirmwareSection()
       {
-         File.WriteAllText(File_, "{\"autostart\":false,\"other\":\"kept\"}");
+         File.WriteAllText(SettingsFile, "{\"autostart\":false,\"other\":\"kept\"}");
 
          JObject json = Run("AUTOUPDATEFIRMWARE=TRUE", "ADVSETTINGS=\"RotateToMute=0\"", "UnknownKey=1");
 
@@ -87,7 +87,7 @@ namespace ParametersProcessor.Tests
       [Fact]
       public void CorruptFileIsDeletedAndRebuilt()
       {
-         File.WriteAllText(File_, "{\"autostart\": tru");
+         File.WriteAllText(SettingsFile, "{\"autostart\": tru");
 
          JObject json = Run("ANALYTICSENABLED=0");
 
@@ -103,7 +103,7 @@ namespace ParametersProcessor.Tests
          Assert.True((bool)fresh["autostart"]);
          Assert.True((bool)fresh["enableAnalytic"]);
 
-         File.WriteAllText(File_, "{\"autostart\":false,\"enableAnalytic\":false}");
+         File.WriteAllText(SettingsFile, "{\"autostart\":false,\"enableAnalytic\":false}");
          JObject update = Run("IsWixUpdate=1", "AUTOSTART=undefined", "ANALYTICSENABLED=undefined");
          Assert.False((bool)update["autostart"]);
          Assert.False((bool)update["enableAnalytic"]);
