@@ -24,7 +24,7 @@ namespace InstallerUI.ViewModels
         /// Count of phases (cache, install, uninstall) calculates from value WixApplyBeginCallback expected.
         /// </summary>
         private int phaseCount;
-        private InstallState installSate;
+        private InstallState installState;
 
         private bool applyStarted;
 
@@ -53,10 +53,10 @@ namespace InstallerUI.ViewModels
 
         public InstallState InstallState
         {
-            get { return installSate; }
+            get { return installState; }
             set
             {
-                installSate = value;
+                installState = value;
                 NotifyPropertyChanged(nameof(InstallState));
             }
         }
