@@ -3061,8 +3061,8 @@ namespace TwsTester
                 }
                 else
                 {
-                    ConsoleX.WriteLine(ex.Message);
-                    ConsoleX.WriteLine(ex.StackTrace);
+                    Console.WriteLine(ex.Message);
+                    Console.WriteLine(ex.StackTrace);
                 }
             }
 
@@ -3435,10 +3435,10 @@ namespace TwsTester
                     });
                 th2.Start();
                 th2.Join(1000);
-                ConsoleX.WriteLine("[" + this._portname + "] time=" + DateTime.Now.Subtract(t1).TotalSeconds);
+                Console.WriteLine("[" + this._portname + "] time=" + DateTime.Now.Subtract(t1).TotalSeconds);
                 if (this._port != null)
                 {
-                    ConsoleX.WriteLine("close_port_timeout_port.IsOpen=" + this._port.IsOpen);
+                    Console.WriteLine("close_port_timeout_port.IsOpen=" + this._port.IsOpen);
                 }
             }
         }
@@ -4196,7 +4196,7 @@ namespace TwsTester
             this.write(comand, " [CMD_SENT][" + cmd_name + "]");
             DateTime send_time = DateTime.Now;
             String sent_line = BitConverter.ToString(comand) + " [CMD_SENT][" + cmd_name + "]";
-            ConsoleX.WriteLine("->" + sent_line);
+            Console.WriteLine("->" + sent_line);
             if (this.AllDataEvent != null)
             {
                 ResMessage rm = new ResMessage();
@@ -4218,11 +4218,11 @@ namespace TwsTester
             }
             if (mmi_cmd == 0x41 || mmi_cmd == 0x71)
             {
-                ConsoleX.WriteLine("<-" + BitConverter.ToString(rri_mmi.result) + "[GET_STATE]");
+                Console.WriteLine("<-" + BitConverter.ToString(rri_mmi.result) + "[GET_STATE]");
             }
             else
             {
-                ConsoleX.WriteLine("<-" + BitConverter.ToString(rri_mmi.result) + "[RESULT]");
+                Console.WriteLine("<-" + BitConverter.ToString(rri_mmi.result) + "[RESULT]");
             }
             // Success needs an OK reply with status 0 at byte 14. A reply shorter than 15 bytes
             // counts as failure.

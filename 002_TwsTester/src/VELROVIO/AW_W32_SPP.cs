@@ -666,7 +666,7 @@ namespace VELROVIO
                             rif_m = null;
                         }
 
-                        ConsoleX.WriteLine("GRS_STATUS=" + gs);
+                        Console.WriteLine("GRS_STATUS=" + gs);
 
                         if (rif_s != null)
                         {
@@ -791,7 +791,7 @@ namespace VELROVIO
         {
             _updateStepInfo = info;
 
-            ConsoleX.WriteLine(_updateStepInfo);
+            Console.WriteLine(_updateStepInfo);
         }
 
         private void clearUpdateInfo()

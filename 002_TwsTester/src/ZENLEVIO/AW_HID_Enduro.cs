@@ -268,7 +268,7 @@ namespace ZENLEVIO
                             rif_grs_1 = _rif_headset_right;
                             rif_grs_2 = _rif_headset_left;
                         }
-                        ConsoleX.WriteLine("GRS_STATUS=" + status.ToString());
+                        Console.WriteLine("GRS_STATUS=" + status.ToString());
                         // When the status is unknown, both slots stay null and nothing is flashed,
                         // so update then throws "NO Update".
                         if (rif_grs_1 != null)
@@ -419,7 +419,7 @@ namespace ZENLEVIO
         private void setStepInfo(string info)
         {
             _updateStepInfo = info;
-            ConsoleX.WriteLine(_updateStepInfo);
+            Console.WriteLine(_updateStepInfo);
             // The handler runs on the updating thread; Windows Forms subscribers must marshal the
             // call to the UI thread themselves.
             if (onHIDUpdateMessageEvent != null)

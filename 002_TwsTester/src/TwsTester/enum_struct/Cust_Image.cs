@@ -90,7 +90,7 @@ namespace TwsTester.enum_struct
                     UInt16 cust_length = br.ReadUInt16();
                     if (cust_type == 0xff)//CUST_IDS_END
                     {
-                        ConsoleX.WriteLine("read_end_abnormal");
+                        Console.WriteLine("read_end_abnormal");
                         break;
                     }
                     if (over268b)//CRC32, device_name
@@ -111,7 +111,7 @@ namespace TwsTester.enum_struct
                     }
                     br.ReadBytes((int)cust_length);
                 } while (br.BaseStream.Position != br.BaseStream.Length);
-                ConsoleX.WriteLine("read_end_normal1");
+                Console.WriteLine("read_end_normal1");
             }
             throw new Exception("device_name_not_found");
         }
@@ -157,7 +157,7 @@ namespace TwsTester.enum_struct
                     byte cust_type = br.ReadByte();
                     if (cust_type == 0xff)
                     {
-                        ConsoleX.WriteLine("read_end_abnormal");
+                        Console.WriteLine("read_end_abnormal");
                         break;
                     }
                     UInt16 cust_length = br.ReadUInt16();
@@ -178,7 +178,7 @@ namespace TwsTester.enum_struct
                     }
                     br.ReadBytes((int)cust_length);
                 } while (br.BaseStream.Position != br.BaseStream.Length);
-                ConsoleX.WriteLine("read_end_normal1");
+                Console.WriteLine("read_end_normal1");
             }
             throw new Exception("device_name_not_found");
         }
@@ -198,7 +198,7 @@ namespace TwsTester.enum_struct
                     byte cust_type = br.ReadByte();
                     if (cust_type == 0xff)
                     {
-                        ConsoleX.WriteLine("read_end_abnormal");
+                        Console.WriteLine("read_end_abnormal");
                         break;
                     }
                     UInt16 cust_length = br.ReadUInt16();
@@ -208,7 +208,7 @@ namespace TwsTester.enum_struct
                     }
                     br.ReadBytes((int)cust_length);
                 } while (br.BaseStream.Position != br.BaseStream.Length);
-                ConsoleX.WriteLine("read_end_normal1");
+                Console.WriteLine("read_end_normal1");
             }
             throw new Exception("data_not_found, cust_id=" + cust_idx);
         }
