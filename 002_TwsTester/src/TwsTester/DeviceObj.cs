@@ -894,7 +894,7 @@ namespace TwsTester
 
         public Boolean get_IS_Stereo()
         {
-            byte[] bb = this.send_OTA_CMD_READ_CUST_INFO(0x0F);
+            byte[] bb = this.send_OTA_CMD_READ_CUST_INFO(Cust_Image.CUST_IDS_TWS_SETTING);
             // Stereo is reported when bit 0 of the first byte of customer info 0x0F is clear. An
             // empty reply counts as not stereo.
             return (bb.Length == 0 ? false : (bb[0] & 0x01) == 0);

@@ -285,7 +285,7 @@ namespace VELROVIO
 
         public void AW_MMI_POWER_OFF()
         {
-            _dev.send_MMI_command(2, null, 2000);
+            _dev.send_MMI_command(MMI_Commands_279.APP_MMI_POWER_OFF_PRESS, null, 2000);
         }
 
         public void AW_MMI_POWER_OFF_PAU16xx()
@@ -719,7 +719,7 @@ namespace VELROVIO
                                 }
 
 
-                                if (!_dev.send_OTA_CMD_HANDOVER((int)(5 * 1000)))
+                                if (!_dev.send_OTA_CMD_HANDOVER(5 * 1000))
                                 {
                                     throw new Exception("Handover Fail");
                                 }

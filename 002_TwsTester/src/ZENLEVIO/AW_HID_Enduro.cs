@@ -6,6 +6,7 @@ using TwsTester.ota_rd;
 using TwsTester;
 using VELROVIO;
 using TwsTester.hid;
+using TwsTester.enum_struct;
 using System.IO;
 using GRS_STATUS = VELROVIO.AW_SPP.GRS_STATUS;
 
@@ -70,7 +71,7 @@ namespace ZENLEVIO
 
         public void power_off()
         {
-            _dev.send_MMI_command(2 , (byte[])null, 3000);
+            _dev.send_MMI_command(MMI_Commands_279.APP_MMI_POWER_OFF_PRESS, null, 3000);
         }
 
         public void start_log()
@@ -586,11 +587,11 @@ namespace ZENLEVIO
         {
             // Signed 32-bit offset, stored in the native byte order of BitConverter (little-endian
             // on Windows).
-            return BitConverter.ToInt32(_dev.send_OTA_CMD_READ_MP_DATA(0xD5), 0);
+            return BitConverter.ToInt32(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_ENC_MIC_GAIN_CAL), 0);
         }
         public void AW_WRITE_ENC_MIC_GAIN_OFFSET(int offset)
         {
-            _dev.send_OTA_CMD_WRITE_MP_DATA(0xD5, BitConverter.GetBytes(offset));
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_ENC_MIC_GAIN_CAL, BitConverter.GetBytes(offset));
         }
         public byte AW_GET_EXPANDER_IO_LEVEL()
         {
@@ -609,18 +610,18 @@ namespace ZENLEVIO
         }
         public void AW_MMI_POWER_OFF()
         {
-            _dev.send_MMI_command(2, (byte[])null, 2000);
+            _dev.send_MMI_command(MMI_Commands_279.APP_MMI_POWER_OFF_PRESS, null, 2000);
         }
         public void AW_MMI_HEAR_THROUGH_ON()
         {
-            if (!_dev.send_MMI_command(94, (byte[])null, 3000))
+            if (!_dev.send_MMI_command(MMI_Commands_279.APP_MMI_DSP_HEAR_THROUGH_ON, null, 3000))
             {
                 throw new Exception("No response");
             }
         }
         public void AW_MMI_HEAR_THROUGH_OFF()
         {
-            if (!_dev.send_MMI_command(95, (byte[])null, 3000))
+            if (!_dev.send_MMI_command(MMI_Commands_279.APP_MMI_DSP_HEAR_THROUGH_OFF, null, 3000))
             {
                 throw new Exception("No response");
             }
@@ -631,18 +632,18 @@ namespace ZENLEVIO
         }
         public void AW_MMI_DELETE_PAIRED_INFO()
         {
-            _dev.send_MMI_command(227, (byte[])null, 3000);
+            _dev.send_MMI_command(MMI_Commands_279.APP_MMI_DELETE_PAIRED_INFO, null, 3000);
         }
         public void AW_MMI_FACTORY_RESET()
         {
-            _dev.send_MMI_command(228, (byte[])null, 3000);
+            _dev.send_MMI_command(MMI_Commands_279.APP_MMI_FACTORY_RESET, null, 3000);
         }
         public void AW_POWER_OFF()
         {
             // Sets the static flag on MMI_Commands, which affects every later MMI command in the
             // process, not just this one.
             MMI_Commands.IS_279 = true;
-            _dev.send_MMI_command(2, (byte[])null, 3000);
+            _dev.send_MMI_command(MMI_Commands_279.APP_MMI_POWER_OFF_PRESS, null, 3000);
         }
 
         public void AW_SET_GPIO_LEVLE(byte gpio_pin, byte gpio_level)
@@ -680,17 +681,17 @@ namespace ZENLEVIO
         }
         public string AW_READ_TEST_STATION_INFO()
         {
-            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(0xc2));
+            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_TEST_STATION_INFO));
         }
         public void AW_WRITE_TEST_STATION_INFO(string info)
         {
-            _dev.send_OTA_CMD_WRITE_MP_DATA(0xc2, Encoding.UTF8.GetBytes(info));
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_TEST_STATION_INFO, Encoding.UTF8.GetBytes(info));
         }
 
         public void AW_SPK_EQ_ON_OFF(bool isON)
         {
             MMI_Commands.IS_279 = true;
-            if (!_dev.send_MMI_command(isON ? (byte)97 : (byte)98, (byte[])null, 3000))
+            if (!_dev.send_MMI_command(isON ? MMI_Commands_279.APP_MMI_DSP_EQ_ON : MMI_Commands_279.APP_MMI_DSP_EQ_OFF, null, 3000))
             {
                 throw new Exception("AW_SPK_EQ_ON_OFF fail");
             }
@@ -743,45 +744,45 @@ namespace ZENLEVIO
 
         public void AW_ENTER_DUT_MODE()
         {
-            _dev.send_MMI_user_command("enter_dut_in_hid_mode", 12, new byte[] { });
+            _dev.send_MMI_user_command("enter_dut_in_hid_mode", USER_Commands.enter_dut_in_hid_mode, new byte[] { });
         }
 
         public void AW_WRITE_SN(string sn)
         {
-            _dev.send_OTA_CMD_WRITE_MP_DATA(193, Encoding.UTF8.GetBytes(sn));
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_COMMODITY_SN, Encoding.UTF8.GetBytes(sn));
         }
         public string AW_READ_SN()
         {
-            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(193));
+            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_COMMODITY_SN));
         }
         public string AW_READ_PRODUCT_TYPE()
         {
-            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(195));
+            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_PRODUCT_TYPE_ID));
         }
         public string AW_READ_MODEL_ID()
         {
-            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(196));
+            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_MODEL_ID));
         }
         public string AW_READ_EDITION_ID()
         {
-            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(197));
+            return Utils.getUTF8(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_EDITION_ID));
         }
 
         public void AW_WRITE_EDITION_ID(string sn)
         {
-            _dev.send_OTA_CMD_WRITE_MP_DATA(197, Encoding.UTF8.GetBytes(sn));
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_EDITION_ID, Encoding.UTF8.GetBytes(sn));
         }
         public void AW_WRITE_MODEL_ID(string model_id)
         {
-            _dev.send_OTA_CMD_WRITE_MP_DATA(196, Encoding.UTF8.GetBytes(model_id));
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_MODEL_ID, Encoding.UTF8.GetBytes(model_id));
         }
         public void AW_WRITE_PRODUCT_TYPE(string product_type)
         {
-            _dev.send_OTA_CMD_WRITE_MP_DATA(195, Encoding.UTF8.GetBytes(product_type));
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_PRODUCT_TYPE_ID, Encoding.UTF8.GetBytes(product_type));
         }
         public string AW_READ_BD_ADDRESS()
         {
-            return Utils.getBdAddrText(_dev.send_OTA_CMD_READ_MP_DATA(0x01));
+            return Utils.getBdAddrText(_dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_BD));
         }
         public void AW_WRITE_BD_ADDRESS(string bd_address)
         {
@@ -793,11 +794,11 @@ namespace ZENLEVIO
             {
                 throw new Exception("Length of BD Address should be 6");
             }
-            _dev.send_OTA_CMD_WRITE_MP_DATA(0x01, buf);
+            _dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_BD, buf);
         }
         public string READ_DEVICE_NAME()
         {
-            return Utils.getUTF8(_dev.send_OTA_CMD_READ_CUST_INFO(0x15));
+            return Utils.getUTF8(_dev.send_OTA_CMD_READ_CUST_INFO(Cust_Image.CUST_IDS_NAME_SETTING_279));
         }
 
         public int AW_GET_BAT_VOLTAGE()

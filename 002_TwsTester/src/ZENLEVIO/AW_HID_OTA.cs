@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using TwsTester;
 using TwsTester.hid;
+using TwsTester.enum_struct;
 using TwsTester.ota_rd;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -917,7 +918,7 @@ namespace ZENLEVIO
         public void AW_MMI_POWER_OFF()
         {
             this.setRemoteMode(true);
-            if (!this._dev.send_MMI_command(2))
+            if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_POWER_OFF_PRESS))
             {
                 throw new Exception("No response");
             }
@@ -926,7 +927,7 @@ namespace ZENLEVIO
         public void AW_MMI_HEAR_THROUGH_ON()
         {
             this.setRemoteMode(true);
-            if (!this._dev.send_MMI_command(94))
+            if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_DSP_HEAR_THROUGH_ON))
             {
                 throw new Exception("No response");
             }
@@ -935,7 +936,7 @@ namespace ZENLEVIO
         public void AW_MMI_HEAR_THROUGH_OFF()
         {
             this.setRemoteMode(true);
-            if (!this._dev.send_MMI_command(95))
+            if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_DSP_HEAR_THROUGH_OFF))
             {
                 throw new Exception("No response");
             }
@@ -990,7 +991,7 @@ namespace ZENLEVIO
             this.setRemoteMode(is_headset);
 
                 try {
-                    if (!this._dev.send_MMI_command(227))
+                    if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_DELETE_PAIRED_INFO))
                     {
                         throw new Exception("No response");
                     }
@@ -1012,7 +1013,7 @@ namespace ZENLEVIO
             this.setRemoteMode(is_headset);
             try
             {
-                if (!this._dev.send_MMI_command(228))
+                if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_FACTORY_RESET))
                 {
                     throw new Exception("No response");
                 }
@@ -1034,7 +1035,7 @@ namespace ZENLEVIO
             // IS_279 is a static flag. It stays set after this call and affects every later MMI
             // command in the process. The command result is not checked.
             MMI_Commands.IS_279 = true;
-            this._dev.send_MMI_command(2);//force POWER_OFF
+            this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_POWER_OFF_PRESS);//force POWER_OFF
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -1103,7 +1104,7 @@ namespace ZENLEVIO
             this.setRemoteMode(is_headset);
             // MP data id 194 holds the test station info as UTF-8. The same id is used when
             // writing it.
-            return Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(194));
+            return Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_TEST_STATION_INFO));
         }
 
 
@@ -1111,7 +1112,7 @@ namespace ZENLEVIO
         public void AW_WRITE_TEST_STATION_INFO(Boolean is_headset, String info)
         {
             this.setRemoteMode(is_headset);
-            this._dev.send_OTA_CMD_WRITE_MP_DATA(194, Encoding.UTF8.GetBytes(info));
+            this._dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_TEST_STATION_INFO, Encoding.UTF8.GetBytes(info));
         }
 
 
@@ -1149,7 +1150,7 @@ namespace ZENLEVIO
             TwsTester.MMI_Commands.IS_279 = true;
             // MMI 97 turns the speaker EQ on and 98 turns it off. IS_279 is set first and stays
             // set.
-            if (!this._dev.send_MMI_command(isON ? (byte)97 : (byte)98))
+            if (!this._dev.send_MMI_command(isON ? MMI_Commands_279.APP_MMI_DSP_EQ_ON : MMI_Commands_279.APP_MMI_DSP_EQ_OFF))
             {
                 throw new Exception("AW_SPK_EQ_ON_OFF fail");
             }
@@ -1308,7 +1309,7 @@ namespace ZENLEVIO
             if (is_headset)
             {
                 TwsTester.MMI_Commands.IS_279 = true;
-                if (!this._dev.send_MMI_command(225))
+                if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_ENABLE_DUT))
                 {
                     throw new Exception("Enable DUT fail");
                 }
@@ -1316,7 +1317,7 @@ namespace ZENLEVIO
             else
             {
                 TwsTester.MMI_Commands.IS_279 = true;//這個覺得要開 因為第一板有問題不受mmi影響
-                if (!this._dev.send_MMI_command(225))
+                if (!this._dev.send_MMI_command(MMI_Commands_279.APP_MMI_ENABLE_DUT))
                 {
                     throw new Exception("Enable DUT fail");
                 }
@@ -1330,7 +1331,7 @@ namespace ZENLEVIO
             this.setRemoteMode(is_headset);
             // The serial number is stored under MP id 193 as UTF-8. Ids 195, 196 and 197 hold the
             // product type, model ID and edition ID in the same way.
-            this._dev.send_OTA_CMD_WRITE_MP_DATA(193, System.Text.Encoding.UTF8.GetBytes(sn));
+            this._dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_COMMODITY_SN, System.Text.Encoding.UTF8.GetBytes(sn));
         }
 
 
@@ -1339,7 +1340,7 @@ namespace ZENLEVIO
         public String AW_READ_SN(Boolean is_headset)
         {
             this.setRemoteMode(is_headset);
-            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(193));
+            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_COMMODITY_SN));
         }
 
 
@@ -1347,42 +1348,42 @@ namespace ZENLEVIO
         public String AW_READ_PRODUCT_TYPE(Boolean is_headset)
         {
             this.setRemoteMode(is_headset);
-            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(195));
+            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_PRODUCT_TYPE_ID));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public String AW_READ_MODEL_ID(Boolean is_headset)
         {
             this.setRemoteMode(is_headset);
-            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(196));
+            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_MODEL_ID));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public String AW_READ_EDITION_ID(Boolean is_headset)
         {
             this.setRemoteMode(is_headset);
-            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(197));
+            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_EDITION_ID));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void AW_WRITE_EDITION_ID(Boolean is_headset, String sn)
         {
             this.setRemoteMode(is_headset);
-            this._dev.send_OTA_CMD_WRITE_MP_DATA(197, System.Text.Encoding.UTF8.GetBytes(sn));
+            this._dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_EDITION_ID, System.Text.Encoding.UTF8.GetBytes(sn));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void AW_WRITE_MODEL_ID(Boolean is_headset, String model_id)
         {
             this.setRemoteMode(is_headset);
-            this._dev.send_OTA_CMD_WRITE_MP_DATA(196, System.Text.Encoding.UTF8.GetBytes(model_id));
+            this._dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_MODEL_ID, System.Text.Encoding.UTF8.GetBytes(model_id));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void AW_WRITE_PRODUCT_TYPE(Boolean is_headset, String product_type)
         {
             this.setRemoteMode(is_headset);
-            this._dev.send_OTA_CMD_WRITE_MP_DATA(195, System.Text.Encoding.UTF8.GetBytes(product_type));
+            this._dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_PRODUCT_TYPE_ID, System.Text.Encoding.UTF8.GetBytes(product_type));
         }
 
 
@@ -1392,7 +1393,7 @@ namespace ZENLEVIO
         {
             this.setRemoteMode(is_headset);
             // MP id 1 holds the BD address.
-            return TwsTester.Utils.getBdAddrText(this._dev.send_OTA_CMD_READ_MP_DATA(1));
+            return TwsTester.Utils.getBdAddrText(this._dev.send_OTA_CMD_READ_MP_DATA(MP_Struct.MP_IDS_BD));
         }
 
 
@@ -1408,7 +1409,7 @@ namespace ZENLEVIO
             {
                 throw new Exception("Length of BD Address should be 6");
             }
-            this._dev.send_OTA_CMD_WRITE_MP_DATA(1, data);
+            this._dev.send_OTA_CMD_WRITE_MP_DATA(MP_Struct.MP_IDS_BD, data);
         }
 
 
@@ -1416,7 +1417,7 @@ namespace ZENLEVIO
         public String READ_DEVICE_NAME(Boolean is_headset)
         {
             this.setRemoteMode(is_headset);
-            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_CUST_INFO(21));
+            return TwsTester.Utils.getUTF8(this._dev.send_OTA_CMD_READ_CUST_INFO(Cust_Image.CUST_IDS_NAME_SETTING_279));
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
