@@ -166,8 +166,8 @@ namespace ZENLEVIO
                 if (!File.Exists(this.YUI_HID_DOWNLOADER))
                     throw new AW_Exception(AW_ErrorCode.update_usb_fail, this.YUI_HID_DOWNLOADER + " not found");
                 FileInfo fileInfo = new FileInfo(filename);
-                string str1 = "";
-                string str2 = "";
+                string fwVersion = "";
+                string custVersion = "";
                 using (Process process = new Process())
                 {
                     process.StartInfo.UseShellExecute = false;
@@ -183,15 +183,15 @@ namespace ZENLEVIO
                         Console.WriteLine(line);
                         // The version is the text after the first colon.
                         if (line.Trim().StartsWith("AP Firmware Version") && line.IndexOf(":") != -1)
-                            str1 = line.Substring(line.IndexOf(":") + 1).Trim();
+                            fwVersion = line.Substring(line.IndexOf(":") + 1).Trim();
                         else if (line.IndexOf("Cust. Version") != -1 && line.IndexOf(":") != -1)
-                            str2 = line.Substring(line.IndexOf(":") + 1).Trim();
+                            custVersion = line.Substring(line.IndexOf(":") + 1).Trim();
                     }
                 }
-                if (str1.Length == 0)
+                if (fwVersion.Length == 0)
                     throw new AW_Exception(AW_ErrorCode.not_usb_image, "Not USB image");
-                this.setStepInfo(fileInfo.Name + " : FW Version=" + str1);
-                this.setStepInfo(fileInfo.Name + " : Cust. Version=" + str2);
+                this.setStepInfo(fileInfo.Name + " : FW Version=" + fwVersion);
+                this.setStepInfo(fileInfo.Name + " : Cust. Version=" + custVersion);
                 this._filename_holtek_fw = filename;
             }
         }
@@ -216,16 +216,16 @@ namespace ZENLEVIO
             this._rif_dongle = null;
             if (this._rif_file1 != null && this._rif_file1.getImageInfo(FileSystemTable.ImageName.MCU_CODE) != null)
             {
-                string imageVersion = this._rif_file1.getImageInfo(FileSystemTable.ImageName.MCU_CODE).image_version;
-                if (!VersionCheckUtil.is279Cimage_headset(imageVersion))
-                    throw new AW_Exception(AW_ErrorCode.not_headset_image, "not headset image : " + imageVersion);
+                string headsetVersion = this._rif_file1.getImageInfo(FileSystemTable.ImageName.MCU_CODE).image_version;
+                if (!VersionCheckUtil.is279Cimage_headset(headsetVersion))
+                    throw new AW_Exception(AW_ErrorCode.not_headset_image, "not headset image : " + headsetVersion);
                 this._rif_headset = this._rif_file1;
             }
             if (this._rif_file2 == null || this._rif_file2.getImageInfo(FileSystemTable.ImageName.MCU_CODE) == null)
                 return;
-            string imageVersion1 = this._rif_file2.getImageInfo(FileSystemTable.ImageName.MCU_CODE).image_version;
-            if (!VersionCheckUtil.is279Cimage_dongle(imageVersion1))
-                throw new AW_Exception(AW_ErrorCode.not_dongle_image, "not dongle image : " + imageVersion1);
+            string dongleVersion = this._rif_file2.getImageInfo(FileSystemTable.ImageName.MCU_CODE).image_version;
+            if (!VersionCheckUtil.is279Cimage_dongle(dongleVersion))
+                throw new AW_Exception(AW_ErrorCode.not_dongle_image, "not dongle image : " + dongleVersion);
             this._rif_dongle = this._rif_file2;
         }
 
@@ -267,13 +267,12 @@ namespace ZENLEVIO
                 throw new AW_Exception(AW_ErrorCode.device_not_found, "no device found");
             Dictionary<string, string> hidDeviceByType = HID_LIST.GetHidDeviceByType(this._vendorType, AW_FWUpdate.VIDs, AW_FWUpdate.PIDs);
             Exception exception = null;
-            foreach (KeyValuePair<string, string> keyValuePair in hidDeviceByType)
+            foreach (string path in hidDeviceByType.Keys)
             {
-                string key = keyValuePair.Key;
-                this._log.log("try_path=" + key);
+                this._log.log("try_path=" + path);
                 try
                 {
-                    this._hid.connect(key, this._vendorType);
+                    this._hid.connect(path, this._vendorType);
                     this._dev.enableHIDMode(this._hid);
                     if (!this._dev.send_OTA_CMD_IOCTL_READ_MAX_LEN(240U, 1000).IS_OK)
                     {
@@ -331,13 +330,11 @@ namespace ZENLEVIO
         {
             if (this._rif_headset != null)
             {
-                uint filenameVersionSmallestUint = AW_FWUpdate.AW_GET_IMAGE_FILE_VERSION_SMALLEST_UINT(this._rif_headset);
-                this.check_rtk_holtek(filenameVersionSmallestUint);
+                this.check_rtk_holtek(AW_FWUpdate.AW_GET_IMAGE_FILE_VERSION_SMALLEST_UINT(this._rif_headset));
             }
             if (this._rif_dongle == null)
                 return;
-            uint filenameVersionSmallestUint1 = AW_FWUpdate.AW_GET_IMAGE_FILE_VERSION_SMALLEST_UINT(this._rif_dongle);
-            this.check_rtk_holtek(filenameVersionSmallestUint1);
+            this.check_rtk_holtek(AW_FWUpdate.AW_GET_IMAGE_FILE_VERSION_SMALLEST_UINT(this._rif_dongle));
         }
 
         /// <summary>
@@ -350,10 +347,10 @@ namespace ZENLEVIO
         {
             if (this.PID == AW_FWUpdate.PID_RTK)
             {
-                if (((int)file_version >> 24 & byte.MaxValue) >= 100)
+                if (file_version >> 24 >= 100)
                     throw new AW_Exception(AW_ErrorCode.image_version_error, "RTK USB : First byte of version should be < 100");
             }
-            else if (this.PID == AW_FWUpdate.PID_HOLTEK && ((int)file_version >> 24 & byte.MaxValue) < 100)
+            else if (this.PID == AW_FWUpdate.PID_HOLTEK && file_version >> 24 < 100)
                 throw new AW_Exception(AW_ErrorCode.image_version_error, "Holtek USB : First byte of version should be >= 100");
         }
 
@@ -400,11 +397,11 @@ namespace ZENLEVIO
                         this.setStepInfo("AW Heaset Updating...");
                         // Both versions are read before flashing, since the device version changes
                         // once the write finishes. They are stored only after a successful write.
-                        string versionText1 = Utils.uintToVersionText(this._rif_headset.getImageInfo(FileSystemTable.ImageName.MCU_CODE).customer_version);
-                        string versionText2 = this._dev.readCustomer_Defined_Version(ImageSignature.MCU_Code);
+                        string newVersion = Utils.uintToVersionText(this._rif_headset.getImageInfo(FileSystemTable.ImageName.MCU_CODE).customer_version);
+                        string oldVersion = this._dev.readCustomer_Defined_Version(ImageSignature.MCU_Code);
                         this._dev.writeFlashOTA2(this._rif_headset.getImageList(false));
-                        this.Headset_new_version = versionText1;
-                        this.Headset_old_version = versionText2;
+                        this.Headset_new_version = newVersion;
+                        this.Headset_old_version = oldVersion;
                     }
                     catch (Exception ex)
                     {
@@ -446,11 +443,11 @@ namespace ZENLEVIO
                         this._total_image_length = this._rif_dongle.getFullImageLength(false);
                         this._dev.resetCount();
                         this.setStepInfo("AW Dongle Updating...");
-                        string versionText1 = Utils.uintToVersionText(this._rif_dongle.getImageInfo(FileSystemTable.ImageName.MCU_CODE).customer_version);
-                        string versionText2 = this._dev.readCustomer_Defined_Version(ImageSignature.MCU_Code);
+                        string newVersion = Utils.uintToVersionText(this._rif_dongle.getImageInfo(FileSystemTable.ImageName.MCU_CODE).customer_version);
+                        string oldVersion = this._dev.readCustomer_Defined_Version(ImageSignature.MCU_Code);
                         this._dev.writeFlashOTA2(this._rif_dongle.getImageList(false));
-                        this.Dongle_new_version = versionText1;
-                        this.Dongle_old_version = versionText2;
+                        this.Dongle_new_version = newVersion;
+                        this.Dongle_old_version = oldVersion;
                     }
                     catch (Exception ex)
                     {
@@ -480,9 +477,9 @@ namespace ZENLEVIO
             this.setStepInfo("RTK Dongle Updating : " + new FileInfo(this._filename_rtk_fw).Name);
             try
             {
-                bool flag = RcvLib.UpdateFW(this._filename_rtk_fw);
-                Console.WriteLine("UpdateFW_result=" + flag.ToString());
-                if (!flag)
+                bool success = RcvLib.UpdateFW(this._filename_rtk_fw);
+                Console.WriteLine("UpdateFW_result=" + success.ToString());
+                if (!success)
                     throw new Exception("Update RTK USB FW Fail");
                 this.USB_new_version = RcvLib.GetDevFirmwareInfo();
                 this.setStepInfo("USB_new_version=" + this.USB_new_version);
@@ -507,16 +504,16 @@ namespace ZENLEVIO
             Console.WriteLine(fileInfo.Name);
             // The copy goes in the current directory, while the tool runs with working directory
             // ".". The path is passed relative to that directory.
-            string str1 = DateTime.Now.ToString("yyyyMMdd_HHmmss") + fileInfo.Name;
-            if (File.Exists(str1))
-                File.Delete(str1);
-            File.Copy(fileInfo.FullName, str1, true);
-            this.setStepInfo("RTK Dongle Updating : " + str1);
+            string copyName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + fileInfo.Name;
+            if (File.Exists(copyName))
+                File.Delete(copyName);
+            File.Copy(fileInfo.FullName, copyName, true);
+            this.setStepInfo("RTK Dongle Updating : " + copyName);
             this.USB_old_version = RcvLib.GetDevFirmwareInfo();
             this.setStepInfo("USB_old_version=" + this.USB_old_version);
             try
             {
-                bool flag = false;
+                bool success = false;
                 using (Process process = new Process())
                 {
                     process.StartInfo.UseShellExecute = false;
@@ -524,31 +521,31 @@ namespace ZENLEVIO
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.RedirectStandardOutput = true;
                     process.StartInfo.WorkingDirectory = ".";
-                    process.StartInfo.Arguments = "-USB -f:\"" + str1 + "\"";
+                    process.StartInfo.Arguments = "-USB -f:\"" + copyName + "\"";
                     process.Start();
                     while (!process.StandardOutput.EndOfStream)
                     {
-                        string str2 = process.StandardOutput.ReadLine();
-                        Console.WriteLine(str2);
-                        this.setStepInfo("RTK Dongle Updating : " + str2);
+                        string line = process.StandardOutput.ReadLine();
+                        Console.WriteLine(line);
+                        this.setStepInfo("RTK Dongle Updating : " + line);
                         // Success is decided only from this exact output line. The sleep gives the
                         // receiver a moment after a successful flash.
-                        if (str2.Trim().Equals("USB FW Download Success"))
+                        if (line.Trim().Equals("USB FW Download Success"))
                         {
-                            flag = true;
+                            success = true;
                             this.USB_new_version = "Update Successfully";
                             Thread.Sleep(1000);
                         }
                     }
                 }
-                if (!flag)
+                if (!success)
                     throw new Exception("Update RTK USB FW Fail");
                 this.USB_new_version = RcvLib.GetDevFirmwareInfo();
                 this.setStepInfo("USB_new_version=" + this.USB_new_version);
             }
             finally
             {
-                File.Delete(str1);
+                File.Delete(copyName);
             }
         }
 
@@ -695,12 +692,12 @@ namespace ZENLEVIO
             if (this._filename_holtek_fw == null || !File.Exists(this._filename_holtek_fw))
                 return;
             FileInfo fileInfo = new FileInfo(this._filename_holtek_fw);
-            string str1 = this._hid_info.VID.ToString("X").PadLeft(4, '0');
-            string str2 = this._hid_info.PID.ToString("X").PadLeft(4, '0');
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
-            string str6 = "";
+            string vid = this._hid_info.VID.ToString("X").PadLeft(4, '0');
+            string pid = this._hid_info.PID.ToString("X").PadLeft(4, '0');
+            string deviceFwVersion = "";
+            string deviceCustVersion = "";
+            string fileFwVersion = "";
+            string fileCustVersion = "";
             using (Process process = new Process())
             {
                 process.StartInfo.UseShellExecute = false;
@@ -708,7 +705,7 @@ namespace ZENLEVIO
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.WorkingDirectory = fileInfo.DirectoryName;
-                process.StartInfo.Arguments = "/script \"" + fileInfo.Name + "\" /c /vd " + str1 + " /pd " + str2;
+                process.StartInfo.Arguments = "/script \"" + fileInfo.Name + "\" /c /vd " + vid + " /pd " + pid;
                 process.Start();
                 while (!process.StandardOutput.EndOfStream)
                 {
@@ -716,23 +713,23 @@ namespace ZENLEVIO
                     Console.WriteLine(line);
                     // Each value is the last space-separated token on its line.
                     if (line.Trim().StartsWith("AP Device Cust") && line.LastIndexOf(" ") != -1)
-                        str4 = line.Substring(line.LastIndexOf(" ") + 1).Trim();
+                        deviceCustVersion = line.Substring(line.LastIndexOf(" ") + 1).Trim();
                     else if (line.Trim().StartsWith("AP Device Firmware") && line.LastIndexOf(" ") != -1)
-                        str3 = line.Substring(line.LastIndexOf(" ") + 1).Trim();
+                        deviceFwVersion = line.Substring(line.LastIndexOf(" ") + 1).Trim();
                     else if (line.Trim().StartsWith("AP Firmware Version") && line.LastIndexOf(" ") != -1)
-                        str5 = line.Substring(line.LastIndexOf(" ") + 1).Trim();
+                        fileFwVersion = line.Substring(line.LastIndexOf(" ") + 1).Trim();
                     else if (line.Trim().StartsWith("AP Firmware Cust") && line.LastIndexOf(" ") != -1)
-                        str6 = line.Substring(line.LastIndexOf(" ") + 1).Trim();
+                        fileCustVersion = line.Substring(line.LastIndexOf(" ") + 1).Trim();
                     if (line.Trim().Length > 0)
                         this.setStepInfo(line.Trim());
                 }
             }
-            Console.WriteLine("device_fw_version=" + str3);
-            Console.WriteLine("device_cust_version=" + str4);
-            Console.WriteLine("file_fw_version=" + str5);
-            Console.WriteLine("file_cust_version=" + str6);
-            this.USB_old_version = str4;
-            this.USB_new_version = str6;
+            Console.WriteLine("device_fw_version=" + deviceFwVersion);
+            Console.WriteLine("device_cust_version=" + deviceCustVersion);
+            Console.WriteLine("file_fw_version=" + fileFwVersion);
+            Console.WriteLine("file_cust_version=" + fileCustVersion);
+            this.USB_old_version = deviceCustVersion;
+            this.USB_new_version = fileCustVersion;
         }
 
         private void update_holtek_exe()
@@ -740,8 +737,8 @@ namespace ZENLEVIO
             if (this._filename_holtek_fw == null || !File.Exists(this._filename_holtek_fw))
                 return;
             FileInfo fileInfo = new FileInfo(this._filename_holtek_fw);
-            string str1 = this._hid_info.VID.ToString("X").PadLeft(4, '0');
-            string str2 = this._hid_info.PID.ToString("X").PadLeft(4, '0');
+            string vid = this._hid_info.VID.ToString("X").PadLeft(4, '0');
+            string pid = this._hid_info.PID.ToString("X").PadLeft(4, '0');
             using (Process process = new Process())
             {
                 process.StartInfo.UseShellExecute = false;
@@ -749,9 +746,9 @@ namespace ZENLEVIO
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.WorkingDirectory = fileInfo.DirectoryName;
-                process.StartInfo.Arguments = "/script \"" + fileInfo.Name + "\" /f /vd " + str1 + " /pd " + str2;
+                process.StartInfo.Arguments = "/script \"" + fileInfo.Name + "\" /f /vd " + vid + " /pd " + pid;
                 process.Start();
-                bool flag = false;
+                bool success = false;
                 while (!process.StandardOutput.EndOfStream)
                 {
                     string line = process.StandardOutput.ReadLine();
@@ -760,10 +757,10 @@ namespace ZENLEVIO
                         Console.WriteLine(line);
                         this.setStepInfo(line.Trim());
                         if (line.IndexOf("Write Image Success") != -1)
-                            flag = true;
+                            success = true;
                     }
                 }
-                if (!flag)
+                if (!success)
                     throw new Exception("Update USB fail");
             }
         }
@@ -775,28 +772,28 @@ namespace ZENLEVIO
         private void checkHIDType()
         {
             this._vendorType = HID.VendorType.none;
-            foreach (HID_LIST.HID_Info hidDeviceAllListInfo in HID_LIST.GetHidDeviceAllListInfo(AW_FWUpdate.VIDs, AW_FWUpdate.PIDs))
+            foreach (HID_LIST.HID_Info hidInfo in HID_LIST.GetHidDeviceAllListInfo(AW_FWUpdate.VIDs, AW_FWUpdate.PIDs))
             {
-                HID.VendorType vendorType = HID_LIST.getVendorType(hidDeviceAllListInfo);
+                HID.VendorType vendorType = HID_LIST.getVendorType(hidInfo);
                 if (vendorType == HID.VendorType.RTK)
                 {
                     this._vendorType = HID.VendorType.RTK;
-                    this._hid_info = hidDeviceAllListInfo;
-                    this.setStepInfo("RTK device " + HID_WIN.getShortID(hidDeviceAllListInfo.Path));
+                    this._hid_info = hidInfo;
+                    this.setStepInfo("RTK device " + HID_WIN.getShortID(hidInfo.Path));
                     break;
                 }
                 if (vendorType == HID.VendorType.AWTXh)
                 {
                     this._vendorType = HID.VendorType.AWTXh;
-                    this._hid_info = hidDeviceAllListInfo;
-                    this.setStepInfo("Holtek device " + HID_WIN.getShortID(hidDeviceAllListInfo.Path));
+                    this._hid_info = hidInfo;
+                    this.setStepInfo("Holtek device " + HID_WIN.getShortID(hidInfo.Path));
                     break;
                 }
                 if (vendorType == HID.VendorType.AWTXhm)
                 {
                     this._vendorType = HID.VendorType.AWTXhm;
-                    this._hid_info = hidDeviceAllListInfo;
-                    this.setStepInfo("Holtek device " + HID_WIN.getShortID(hidDeviceAllListInfo.Path));
+                    this._hid_info = hidInfo;
+                    this.setStepInfo("Holtek device " + HID_WIN.getShortID(hidInfo.Path));
                     break;
                 }
             }
@@ -860,17 +857,17 @@ namespace ZENLEVIO
         {
             // uint.MaxValue is the starting point, so any present image lowers it. It is also what
             // the caller sees when nothing matched.
-            uint num = uint.MaxValue;
+            uint smallest = uint.MaxValue;
             foreach (string name in AW_FWUpdate.IMAGE_NAME_VERSION)
             {
                 // Enum.Parse throws if a name in IMAGE_NAME_VERSION has no matching ImageName
                 // member, so the two lists must stay in step.
                 FileSystemTable.ImageName imageName = (FileSystemTable.ImageName)Enum.Parse(typeof(FileSystemTable.ImageName), name);
                 TwsTester.ota_rd.ReadImageFile.ImageInfo imageInfo = rif.getImageInfo(imageName);
-                if (imageInfo != null && imageInfo.customer_version < num)
-                    num = imageInfo.customer_version;
+                if (imageInfo != null && imageInfo.customer_version < smallest)
+                    smallest = imageInfo.customer_version;
             }
-            return num;
+            return smallest;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -887,15 +884,15 @@ namespace ZENLEVIO
             {
                 if (!this.IsConnected)
                     throw new AW_Exception(AW_ErrorCode.lost_connection, "lost_connection");
-                uint num = uint.MaxValue;
+                uint smallest = uint.MaxValue;
                 foreach (string name in AW_FWUpdate.IMAGE_NAME_VERSION)
                 {
                     uint custVersionUint = this.AW_GET_CUST_VERSION_UINT(is_headset, name);
                     LogBinMsg.getLog().log(name + "=0x" + custVersionUint.ToString("X"));
-                    if (custVersionUint < num)
-                        num = custVersionUint;
+                    if (custVersionUint < smallest)
+                        smallest = custVersionUint;
                 }
-                return num;
+                return smallest;
             }
             catch (AW_Exception ex)
             {

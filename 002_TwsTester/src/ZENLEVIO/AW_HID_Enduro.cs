@@ -814,10 +814,10 @@ namespace ZENLEVIO
         public VELROVIO.AW_SPP.RSSI_VALUE AW_GET_RSSI()
         {
             var tmp = _dev.send_OTA_CMD_GET_RSSI(3000);
-            VELROVIO.AW_SPP.RSSI_VALUE rSSI_VALUE = new VELROVIO.AW_SPP.RSSI_VALUE();
-            rSSI_VALUE.Left_AP_RSSI = tmp.Left_AP_RSSI;
-            rSSI_VALUE.Right_AP_RSSI = tmp.Right_AP_RSSI;
-            return rSSI_VALUE;
+            VELROVIO.AW_SPP.RSSI_VALUE rssi = new VELROVIO.AW_SPP.RSSI_VALUE();
+            rssi.Left_AP_RSSI = tmp.Left_AP_RSSI;
+            rssi.Right_AP_RSSI = tmp.Right_AP_RSSI;
+            return rssi;
         }
 
         public UInt16 VID { get { return _hid.VID; } }
