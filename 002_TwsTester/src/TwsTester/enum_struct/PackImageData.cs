@@ -23,9 +23,9 @@ namespace TwsTester.enum_struct
             {
                 // Body padding applies only to project versions 2-4 or CRC32-format images; DSP
                 // parameter images pad with 0x00, others with 0xff.
-                if (img_header.code_header._image_version_PRJ == 2 ||
-                    img_header.code_header._image_version_PRJ == 3 ||
-                    img_header.code_header._image_version_PRJ == 4 ||
+                if (img_header.code_header._image_version_PRJ == VersionCheckUtil.image_version_prj_279 ||
+                    img_header.code_header._image_version_PRJ == VersionCheckUtil.image_version_prj_281 ||
+                    img_header.code_header._image_version_PRJ == VersionCheckUtil.image_version_prj_327 ||
                     img_header.format_version == VersionCheckUtil.FORMAT_VERSION_CRC32)
                 {
                     if (img_header.code_header._image_signature == BitConverter.ToUInt16(ImageSignature.DSP_Parameter, 0))
@@ -53,7 +53,7 @@ namespace TwsTester.enum_struct
                 // For versions 2-4 without CRC32 format, the image is further rewritten so its
                 // code-image length is 4-byte aligned.
                 ImageStruct.computeCRC_IMG_CODE(listImage, true, false);
-                if (img_header.code_header._image_version_PRJ == 2)
+                if (img_header.code_header._image_version_PRJ == VersionCheckUtil.image_version_prj_279)
                 {
                     if (img_header.code_header._version != VersionCheckUtil.FORMAT_VERSION_CRC32)
                     {
@@ -64,7 +64,7 @@ namespace TwsTester.enum_struct
                     }
                 }
 
-                if (img_header.code_header._image_version_PRJ == 3)
+                if (img_header.code_header._image_version_PRJ == VersionCheckUtil.image_version_prj_281)
                 {
                     if (img_header.code_header._version != VersionCheckUtil.FORMAT_VERSION_CRC32)
                     {
@@ -75,7 +75,7 @@ namespace TwsTester.enum_struct
                     }
                 }
 
-                if (img_header.code_header._image_version_PRJ == 4)
+                if (img_header.code_header._image_version_PRJ == VersionCheckUtil.image_version_prj_327)
                 {
                     if (img_header.code_header._version != VersionCheckUtil.FORMAT_VERSION_CRC32)
                     {

@@ -383,7 +383,7 @@ namespace TwsTester.enum_struct
             }
             // 101 is the 281C dongle value, so this also accepts 281C headset and 281C dongle
             // images.
-            return version[0] == 3 && (version[1] == image_version_MAIN_281 || version[1] == image_version_MAIN_281C || version[1] == image_version_MAIN_281_dongle || 101 == version[1]); // 281,1,2,100,101(281C_dongle)
+            return version[0] == 3 && (version[1] == image_version_MAIN_281 || version[1] == image_version_MAIN_281C || version[1] == image_version_MAIN_281_dongle || version[1] == image_version_MAIN_281C_dongle); // 281,1,2,100,101(281C_dongle)
         }
         public static bool is281Cimage(string image_version)
         {
