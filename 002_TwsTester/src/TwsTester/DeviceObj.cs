@@ -679,7 +679,10 @@ namespace TwsTester
             {
                 lock (rri_tracer_response)
                 {
-                    Monitor.Wait(rri_tracer_response, timeout);
+                    if (!rri_tracer_response.IS_OK)
+                    {
+                        Monitor.Wait(rri_tracer_response, timeout);
+                    }
                 }
             }
             if (rri_tracer_response.IS_OK && rri_tracer_response.result != null)
@@ -2138,7 +2141,10 @@ namespace TwsTester
             {
                 lock (rri_handover)
                 {
-                    Monitor.Wait(rri_handover, timeout);
+                    if (!rri_handover.IS_OK)
+                    {
+                        Monitor.Wait(rri_handover, timeout);
+                    }
                 }
             }
             return rri_handover;
@@ -2256,7 +2262,10 @@ namespace TwsTester
             {
                 lock (rri_update)
                 {
-                    Monitor.Wait(rri_update, timeout);
+                    if (!rri_update.IS_OK)
+                    {
+                        Monitor.Wait(rri_update, timeout);
+                    }
                 }
             }
 
@@ -3871,7 +3880,10 @@ namespace TwsTester
                 {
                     // The event is awaited for record_time ms, not timeout. Recording has to
                     // finish before the reply event comes.
-                    Monitor.Wait(rri_event, record_time);
+                    if (!rri_event.IS_OK)
+                    {
+                        Monitor.Wait(rri_event, record_time);
+                    }
                 }
             }
             if (!rri_event.IS_OK)
@@ -3918,7 +3930,10 @@ namespace TwsTester
             {
                 lock (rri_event)
                 {
-                    Monitor.Wait(rri_event, timeout);
+                    if (!rri_event.IS_OK)
+                    {
+                        Monitor.Wait(rri_event, timeout);
+                    }
                 }
             }
             if (!rri_event.IS_OK)
@@ -4012,7 +4027,10 @@ namespace TwsTester
             {
                 lock (rri_event)
                 {
-                    Monitor.Wait(rri_event, record_time);
+                    if (!rri_event.IS_OK)
+                    {
+                        Monitor.Wait(rri_event, record_time);
+                    }
                 }
             }
             if (!rri_event.IS_OK)
@@ -4057,7 +4075,10 @@ namespace TwsTester
             {
                 lock (rri_event)
                 {
-                    Monitor.Wait(rri_event, timeout);
+                    if (!rri_event.IS_OK)
+                    {
+                        Monitor.Wait(rri_event, timeout);
+                    }
                 }
             }
             if (!rri_event.IS_OK)
@@ -4209,7 +4230,10 @@ namespace TwsTester
             {
                 lock (rri_mmi)
                 {
-                    Monitor.Wait(rri_mmi, timeout);
+                    if (!rri_mmi.IS_OK)
+                    {
+                        Monitor.Wait(rri_mmi, timeout);
+                    }
                 }
             }
             if (this._autoTestCmdMsg != null)

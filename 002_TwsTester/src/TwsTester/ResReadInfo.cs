@@ -53,14 +53,16 @@ namespace TwsTester
             {
                 timeout = DefaultTimeout;
             }
-            // If the pulse fires between this check and Wait, the wait runs until the timeout, and
-            // IS_OK is checked again afterwards.
+            // IS_OK is checked again under the lock: a reply matched before it is not waited for.
             if(IS_OK == false )
             {
                 lock(this)
                 {
 
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
 
             }
@@ -86,7 +88,10 @@ namespace TwsTester
                 lock (this)
                 {
 
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
 
             }
@@ -113,7 +118,10 @@ namespace TwsTester
                 lock (this)
                 {
 
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
 
             }
@@ -141,7 +149,10 @@ namespace TwsTester
             {
                 lock (this)
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
             }
             if (IS_OK == false)
@@ -169,7 +180,10 @@ namespace TwsTester
             {
                 lock(this )
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
             }
             if(IS_OK == false )
@@ -197,7 +211,10 @@ namespace TwsTester
             {
                 lock (this)
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
             }
             if (IS_OK == false)
@@ -232,7 +249,10 @@ namespace TwsTester
             {
                 lock(this)
                 {
-                    Monitor.Wait(this,timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this,timeout);
+                    }
                 }
             }
             if(IS_OK == false)
@@ -272,7 +292,10 @@ namespace TwsTester
             {
                 lock(this)
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
             }
             if(IS_OK == false)
@@ -317,7 +340,10 @@ namespace TwsTester
             {
                 lock (this)
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
             }
             if (IS_OK == false)
@@ -346,7 +372,10 @@ namespace TwsTester
             {
                 lock (this)
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                 }
             }
             if (IS_OK == false)
@@ -371,7 +400,10 @@ namespace TwsTester
             {
                 lock(this)
                 {
-                    Monitor.Wait(this , timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this , timeout);
+                    }
                 }
             }
             if(IS_OK == false )
@@ -413,7 +445,10 @@ namespace TwsTester
             {
                 lock (this)
                 {
-                    Monitor.Wait(this, timeout);
+                    if (IS_OK == false)
+                    {
+                        Monitor.Wait(this, timeout);
+                    }
                     return IS_OK;
                 }
             }

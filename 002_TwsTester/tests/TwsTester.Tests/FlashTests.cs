@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using TwsTester.enum_struct;
 using TwsTester.ota_rd;
 using VELROVIO;
@@ -191,6 +192,28 @@ namespace TwsTester.Tests
                 Assert.Equal(3, crc32Requests);
                 Assert.Equal("2.2.1.0.0.3", dev.readImageVersion(ImageSignature.MCU_Code));
             }
+        }
+
+        /// <summary>
+        /// A reply that the reader matches between the waiter's first IS_OK check and its lock is
+        /// not waited for.
+        /// </summary>
+        [Fact]
+        public void ReplyMatchedBeforeTheWaitIsNotWaitedFor()
+        {
+            ResReadInfo rri = new ResReadInfo();
+            bool ok = false;
+            Thread waiter = new Thread(() => ok = rri.isOTACmdOK(5000));
+            lock (rri)
+            {
+                waiter.Start();
+                Thread.Sleep(200);
+                rri.result = new byte[13];
+                rri.IS_OK = true;
+                Monitor.Pulse(rri);
+            }
+            Assert.True(waiter.Join(2500));
+            Assert.True(ok);
         }
     }
 }
